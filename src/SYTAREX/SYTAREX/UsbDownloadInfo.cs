@@ -2,7 +2,7 @@ namespace SytaRex
 {
     using System;
     using System.Collections.Generic;
-    using SyvaNor_Platform;
+    using InfoSOSA_Platform;
     using SytaRex.Model;
 
     /// <summary>
@@ -158,7 +158,7 @@ namespace SytaRex
         public FileSysProtocol FSProtocol = new FileSysProtocol();
         public void GetModelInfobySerial()
         {
-            FSProtocol.usbPortParam.portType = CommUtil.PortType.TCP;
+            FSProtocol.usbPortParam.portType = CommUtil.PortType.Serial;
             FSProtocol.usbPortParam.serialParam.portName = base.ComPort;
             FSProtocol.usbPortParam.serialParam.baudRate = 115200;
             FSProtocol.usbPortParam.serialParam.parity = System.IO.Ports.Parity.None;

@@ -70,7 +70,7 @@ namespace SytaRex.Model
 
         #region -  class values  -
         protected UsbSerialPort usbComPort = null;       // serial port class
-        public CommUtil.PortParam usbPortParam = null;   // parameter of each downloader current serial port parameter
+        public CommUtil.PortParam usbPortParam = new CommUtil.PortParam();   // parameter of each downloader current serial port parameter
 
         public string ModelCode;
         public string OsdVersion;
@@ -91,6 +91,39 @@ namespace SytaRex.Model
             CMD_ROR,                    // Runtime Reboot once
             CMD_RST,                    // Reset Device
             CMD_USD,                    // UsbSerial Download
+        }
+
+        public enum ErrorCode
+        {
+            ERR_CODE_NONE = SENDandRECV_RES_NORMAL,
+            ERR_CODE_CANCEL = SENDandRECV_RES_CANCEL,
+            ERR_CODE_TIMEOUT = SENDandRECV_RES_RTIMEOUT,
+            ERR_CODE_RECV_DATA = SENDandRECV_RES_RFAILURE,
+            ERR_CODE_NACK = SENDandRECV_RES_NACK,
+            ERR_CODE_SEQ_NUM = 20,
+            ERR_CODE_SAME_DATA,
+            ERR_CODE_REVERSAL,
+        }
+
+        public enum RecvMsgType
+        {
+            MSG_ACK = 97,               // ReceiveDataCheck success
+            MSG_ACK_NUM = 98,
+        }
+
+        public enum DownloadNackResult
+        {
+            ERR_CODE_SIZE = 1,
+            ERR_CODE_CRC32,
+            ERR_CODE_BUFFER_FULL,
+            ERR_CODE_BIN_SIZE_OVER,
+            ERR_CODE_BIN_NUM_OVER,
+            ERR_CODE_ARGMENT,
+            ERR_CODE_CODE_NAME,
+            ERR_CODE_STATE,
+            ERR_CODE_EEPROM_READ,
+            ERR_CODE_EEPROM_WRITE,
+            ERR_CODE_CLEAR_DEVINFO,
         }
 
         public FileSysProtocol()

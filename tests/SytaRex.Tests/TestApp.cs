@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SytaRex.Tests
+{
+    /// <summary>
+    /// Starts the program as Program.Main does, on its own UI thread, and reaches into its window.
+    /// </summary>
+    public static class TestApp
+    {
+        private static Thread m_uiThread;
+
+        public static FrmUsbMain Start(params string[] args)
+        {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            MethodInfo main = typeof(FrmUsbMain).Assembly.GetType("SytaRex.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            m_uiThread = new Thread(() => main.Invoke(null, new object[] { args })) { IsBackground = true };
+            m_uiThread.SetApartmentState(ApartmentState.STA);
+            m_uiThread.Start();
+            FrmUsbMain form = null;
+            WaitFor(() => (form = Application.OpenForms.OfType<FrmUsbMain>().FirstOrDefault(f => f.IsHandleCreated)) != null, 20000);
+            // Shown で一覧が作られ、その後のリフレッシュが終わるまで待つ
+            FieldInfo list = typeof(FrmUsbMain).GetField("m_usbDownloadDataList", BindingFlags.NonPublic | BindingFlags.Instance);
+            WaitFor(() => OnUi(form, () => list.GetValue(form)) != null, 20000);
+            OnUi(form, () => { });
+            return form;
+        }
+
+        public static void Close(Form form)
+        {
+            form.BeginInvoke(new Action(form.Close));
+            m_uiThread.Join(20000);
+        }
+
+        public static void OnUi(Control control, Action action)
+        {
+            control.Invoke(action);
+        }
+
+        public static T OnUi<T>(Control control, Func<T> func)
+        {
+            return (T)control.Invoke(func);
+        }
+
+        public static void WaitFor(Func<bool> condition, int timeout)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "timed out");
+                Thread.Sleep(50);
+            }
+        }
+    }
+}
