@@ -417,7 +417,7 @@ namespace PanelDevice
                     Progress(seq, mode, 1, total, total);
                     break;
                 case 52:
-                    m_staged.Remove(mode - 1);
+                    m_staged.Remove(TransferMode(mode));
                     if (mode == 37)
                     {
                         m_deletes.Clear();
@@ -459,7 +459,7 @@ namespace PanelDevice
                 m_deletes.Clear();
             }
             List<Transfer> staged;
-            if (m_staged.TryGetValue(mode - 1, out staged))
+            if (m_staged.TryGetValue(TransferMode(mode), out staged))
             {
                 foreach (Transfer t in staged)
                 {
@@ -476,9 +476,15 @@ namespace PanelDevice
                     File.WriteAllBytes(path, t.Body.ToArray());
                     total += (int)t.Body.Length;
                 }
-                m_staged.Remove(mode - 1);
+                m_staged.Remove(TransferMode(mode));
             }
             return total;
+        }
+
+        // 書込みモードに対応する転送モード
+        private static int TransferMode(int writeMode)
+        {
+            return writeMode == 37 ? 35 : writeMode - 1;
         }
 
         private void Reboot()

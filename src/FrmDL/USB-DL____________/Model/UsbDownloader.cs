@@ -426,7 +426,7 @@ namespace SytaRex.Model
                 projectFileName = Path.Combine(sourcePath, _deviceInfo.CompileProjName + ".IScpi");
                 ProjectFileInfo = new FileInfo(projectFileName);
 
-                projectBackupFileName = sourcePath + "\\project\\" + _deviceInfo.ProjectName;
+                projectBackupFileName = Path.Combine(sourcePath, "project", _deviceInfo.ProjectName);
                 ProjectBackupFileInfo = new FileInfo(projectBackupFileName);
 
                 //〇ファイル取得
@@ -434,7 +434,7 @@ namespace SytaRex.Model
                 RuntimeFileInfo = new FileInfo(runtimeFileName);
 
                 //ファームウェアインスタンス生成
-                String pFirmBasePath = Directory.GetCurrentDirectory() + "\\Firmware";
+                String pFirmBasePath = Path.Combine(Directory.GetCurrentDirectory(), "Firmware");
                 FirmwareSelector firmwareSelector = new FirmwareSelector(pFirmBasePath);
                 isfw_model pFirmModel = firmwareSelector.FindModel(_deviceInfo.Model);
                 isfw_item pFirmItem = pFirmModel.FindItem("Runtime");
@@ -443,7 +443,7 @@ namespace SytaRex.Model
                 runtimeVersion = pFirmItem.Version;
 
                 //data内のdatファイルのファイルサイズを計算de送信待ち行列へ
-                srcDIR = sourcePath + "\\data";
+                srcDIR = Path.Combine(sourcePath, "data");
                 TrnsFiles = Directory.GetFiles(srcDIR, "*.dat");
                 TrnsSize = 0;
                 long[] sortkeys = new long[TrnsFiles.Length];

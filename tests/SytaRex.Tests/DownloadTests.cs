@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.Threading;
+using InfoSOSA_Platform;
+using SytaRex.Model;
+using Xunit;
+
+namespace SytaRex.Tests
+{
+    public class DownloadTests
+    {
+        private const string Port = "/dev/ttyACM71";
+
+        private static UsbDownloadInfo Download(FrmUsbMain form, string projectDir, bool backup)
+        {
+            UsbDownloadInfo info = form.GetUsbDownloadInfo(Port);
+            info.DlStatus = UsbDownloadInfo.DownloadStatus.InitialCheck;
+            info.CompileProjName = "Sample";
+            info.ProjectName = "Sample.ISprj";
+            info.ProjSourcePath = projectDir;
+            info.ProjBackup = backup;
+            info.RetainBackup = !backup;
+            info.UsbDownloaderObj = new UsbDownloader();
+            info.DownloadThread = new Thread(() => info.UsbDownloaderObj.DownloadUsbProc(projectDir, "", Port, form)) { IsBackground = true };
+            info.DownloadThread.Start();
+            return info;
+        }
+
+        private static UsbDownloadInfo WaitForRow(FrmUsbMain form, UsbDownloadInfo before)
+        {
+            UsbDownloadInfo row = null;
+            TestApp.WaitFor(() => (row = TestApp.OnUi(form, () => form.GetUsbDownloadInfo(Port))) != before && row != null && row.SerialNo != null, 30000);
+            return row;
+        }
+
+        [Fact]
+        public void DownloadStoresProjectThenSendsOnlyChanges()
+        {
+            PanelDevice.PanelDevice panel = TestPanel.Start(Port, "11110001");
+            FrmUsbMain form = TestApp.Start();
+            try
+            {
+                string project = TestPanel.MakeProject(TestPanel.ModelCode, 100, 70000, 500);
+                UsbDownloadInfo info = Download(form, project, true);
+                Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
+                Assert.Equal(UsbDownloadInfo.DownloadStatus.Complete, info.DlStatus);
+                string data = Path.Combine(panel.Storage, "data");
+                for (int code = 1; code <= 3; code++)
+                {
+                    byte[] dat = File.ReadAllBytes(Path.Combine(project, "data", code.ToString("X8") + ".dat"));
+                    Assert.Equal(dat.Length - 12, File.ReadAllBytes(Path.Combine(data, code.ToString("X8") + ".dat")).Length);
+                    Assert.Equal(new ArraySegment<byte>(dat, 12, dat.Length - 12), File.ReadAllBytes(Path.Combine(data, code.ToString("X8") + ".dat")));
+                }
+                Assert.Equal(File.ReadAllBytes(Path.Combine(project, "is7_runtime.bin")), File.ReadAllBytes(Path.Combine(panel.Storage, "is7_runtime.bin")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(project, "Sample.IScpi")), File.ReadAllBytes(Path.Combine(panel.Storage, "Sample.IScpi")));
+                Assert.Equal(File.ReadAllBytes(Path.Combine(project, "project", "Sample.ISprj")), File.ReadAllBytes(Path.Combine(panel.Storage, "project", "Sample.ISprj")));
+
+                // 再起動で一度消えた行が戻ってから、同じプロジェクトをもう一度: 変わらないリソースは送られない
+                UsbDownloadInfo rebooted = WaitForRow(form, info);
+                DateTime old = new DateTime(2000, 1, 1);
+                foreach (string file in Directory.GetFiles(data))
+                {
+                    File.SetLastWriteTimeUtc(file, old);
+                }
+                info = Download(form, project, true);
+                Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
+                Assert.All(Directory.GetFiles(data), file => Assert.Equal(old, File.GetLastWriteTimeUtc(file)));
+
+                // 一つ変えて一つ消すと、変えたものだけ送られ、消したものは機器からも消える
+                WaitForRow(form, info);
+                TestPanel.WriteDat(project, 2, TestPanel.Bytes(2000, 99));
+                File.Delete(Path.Combine(project, "data", "00000003.dat"));
+                Download(form, project, true);
+                Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
+                Assert.Equal(old, File.GetLastWriteTimeUtc(Path.Combine(data, "00000001.dat")));
+                Assert.Equal(TestPanel.Bytes(2000, 99), File.ReadAllBytes(Path.Combine(data, "00000002.dat")));
+                Assert.False(File.Exists(Path.Combine(data, "00000003.dat")));
+            }
+            finally
+            {
+                TestApp.Close(form);
+                panel.Stop();
+            }
+        }
+    }
+}
