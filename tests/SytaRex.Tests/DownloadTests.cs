@@ -70,16 +70,43 @@ namespace SytaRex.Tests
                 WaitForRow(form, info);
                 TestPanel.WriteDat(project, 2, TestPanel.Bytes(2000, 99));
                 File.Delete(Path.Combine(project, "data", "00000003.dat"));
-                Download(form, project, true);
+                info = Download(form, project, true);
                 Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
                 Assert.Equal(old, File.GetLastWriteTimeUtc(Path.Combine(data, "00000001.dat")));
                 Assert.Equal(TestPanel.Bytes(2000, 99), File.ReadAllBytes(Path.Combine(data, "00000002.dat")));
                 Assert.False(File.Exists(Path.Combine(data, "00000003.dat")));
+                WaitForRow(form, info);
             }
             finally
             {
-                TestApp.Close(form);
                 panel.Stop();
+                TestApp.Close(form);
+            }
+        }
+        [Fact]
+        public void ProjectForAnotherModelOrTooLargeIsRefused()
+        {
+            PanelDevice.PanelDevice panel = TestPanel.Start(Port, "11110002");
+            FrmUsbMain form = TestApp.Start();
+            try
+            {
+                UsbDownloadInfo info = Download(form, TestPanel.MakeProject("0007010400000099", 100), false);
+                Assert.Equal(string.Format(MessageTable.GetMessage("ERR_52_0014"), "IS701-4", "IS701-4"), TestPanel.TakeMessageBox());
+                Assert.Equal(UsbDownloadInfo.DownloadStatus.Error, info.DlStatus);
+
+                string project = TestPanel.MakeProject(TestPanel.ModelCode, 100);
+                using (FileStream fs = new FileStream(Path.Combine(project, "data", "00000002.dat"), FileMode.Create))
+                {
+                    fs.SetLength(17 * 1024 * 1024);
+                }
+                Download(form, project, false);
+                Assert.StartsWith(MessageTable.GetMessage("ERR_52_0025"), TestPanel.TakeMessageBox());
+                Assert.Empty(Directory.GetFiles(Path.Combine(panel.Storage, "data")));
+            }
+            finally
+            {
+                panel.Stop();
+                TestApp.Close(form);
             }
         }
     }

@@ -24,7 +24,7 @@ namespace SytaRex.Tests
             m_uiThread.SetApartmentState(ApartmentState.STA);
             m_uiThread.Start();
             FrmUsbMain form = null;
-            WaitFor(() => (form = Application.OpenForms.OfType<FrmUsbMain>().FirstOrDefault(f => f.IsHandleCreated)) != null, 20000);
+            WaitFor(() => (form = Application.OpenForms.OfType<FrmUsbMain>().ToArray().FirstOrDefault(f => f.IsHandleCreated && !f.IsDisposed)) != null, 20000);
             // Shown で一覧が作られ、その後のリフレッシュが終わるまで待つ
             FieldInfo list = typeof(FrmUsbMain).GetField("m_usbDownloadDataList", BindingFlags.NonPublic | BindingFlags.Instance);
             WaitFor(() => OnUi(form, () => list.GetValue(form)) != null, 20000);
@@ -34,8 +34,10 @@ namespace SytaRex.Tests
 
         public static void Close(Form form)
         {
+            // 一覧の更新(updateListViewMain の DoEvents)が終わってから閉じる
+            Thread.Sleep(500);
             form.BeginInvoke(new Action(form.Close));
-            m_uiThread.Join(20000);
+            Assert.True(m_uiThread.Join(20000), "the window did not close: " + string.Join(",", Application.OpenForms.Cast<Form>().Select(f => f.GetType().Name + ":" + f.Visible + ":" + f.IsDisposed)));
         }
 
         public static void OnUi(Control control, Action action)

@@ -72,15 +72,19 @@ namespace SytaRex.Tests
         }
 
         /// <summary>
-        /// Waits for a message box, returns its text and answers it with its first button.
+        /// Waits for a message box, returns its text and answers it.
         /// </summary>
-        public static string TakeMessageBox(int timeout = 30000)
+        public static string TakeMessageBox(int timeout = 30000, DialogResult answer = DialogResult.OK)
         {
             Form box = null;
-            TestApp.WaitFor(() => (box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.IsHandleCreated)) != null, timeout);
+            TestApp.WaitFor(() => (box = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null, timeout);
             string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-            Button[] buttons = (Button[])box.GetType().GetField("buttons", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-            box.Invoke(new Action(() => buttons.First(b => b != null).PerformClick()));
+            box.Invoke(new Action(() =>
+            {
+                box.DialogResult = answer;
+                box.Close();
+            }));
+            TestApp.WaitFor(() => !Application.OpenForms.Cast<Form>().ToArray().Contains(box), 5000);
             return text;
         }
     }

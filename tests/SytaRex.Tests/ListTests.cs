@@ -1,0 +1,71 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using InfoSOSA_Platform;
+using Xunit;
+
+namespace SytaRex.Tests
+{
+    public class ListTests
+    {
+        private static string[] Serials(FrmUsbMain form)
+        {
+            ListView list = (ListView)form.Controls.Find("LstUsbDownloadView", true)[0];
+            return TestApp.OnUi(form, () => list.Items.Cast<ListViewItem>().Select(item => item.SubItems[1].Text).ToArray());
+        }
+
+        [Fact]
+        public void PanelPluggedBeforeStartIsListed()
+        {
+            PanelDevice.PanelDevice panel = TestPanel.Start("/dev/ttyACM72", "22220001", "2.7.0.0");
+            FrmUsbMain form = TestApp.Start();
+            try
+            {
+                UsbDownloadInfo info = TestApp.OnUi(form, () => form.GetUsbDownloadInfo("/dev/ttyACM72"));
+                Assert.Equal(new[] { "IS701-4", "22220001", TestPanel.ModelCode, "2.7.0.0" }, new[] { info.Model, info.SerialNo, info.ModelCode, info.OsdVersion });
+                Assert.Equal(new[] { "22220001" }, Serials(form));
+            }
+            finally
+            {
+                panel.Stop();
+                TestApp.Close(form);
+            }
+        }
+
+        [Fact]
+        public void PanelPluggedAndUnpluggedWhileOpen()
+        {
+            FrmUsbMain form = TestApp.Start();
+            PanelDevice.PanelDevice panel = null;
+            try
+            {
+                panel = TestPanel.Start("/dev/ttyACM73", "33330001");
+                TestApp.WaitFor(() => Serials(form).SequenceEqual(new[] { "33330001" }), 10000);
+                panel.Stop();
+                panel = null;
+                TestApp.WaitFor(() => Serials(form).Length == 0, 10000);
+                Assert.Null(TestApp.OnUi(form, () => form.GetUsbDownloadInfo("/dev/ttyACM73")));
+            }
+            finally
+            {
+                panel?.Stop();
+                TestApp.Close(form);
+            }
+        }
+
+        [Fact]
+        public void ComparerTellsChangedPortListFromReorderedOne()
+        {
+            UsbDownloadInfo.UsbDeviceComparer comparer = new UsbDownloadInfo.UsbDeviceComparer();
+            UsbDownloadInfo a = Port("/dev/ttyACM0"), b = Port("/dev/ttyACM1"), c = Port("/dev/ttyUSB0");
+            Assert.True(FrmUsbMain.ScrambledEquals(new List<UsbDownloadInfo> { a, b }, new List<UsbDownloadInfo> { Port("/dev/ttyACM1"), Port("/dev/ttyACM0") }, comparer));
+            Assert.False(FrmUsbMain.ScrambledEquals(new List<UsbDownloadInfo> { a, b }, new List<UsbDownloadInfo> { a, c }, comparer));
+            Assert.False(FrmUsbMain.ScrambledEquals(new List<UsbDownloadInfo> { a, b }, new List<UsbDownloadInfo> { a }, comparer));
+        }
+
+        private static UsbDownloadInfo Port(string name)
+        {
+            return UsbDownloadInfo.FromUsbDeviceInfo(new UsbDeviceInfo() { LocationID = name, InstanceIDSerial = name, ComPort = name, DriveLetter = "" });
+        }
+    }
+}
