@@ -83,6 +83,7 @@ namespace SytaRex.Tests
                 TestApp.Close(form);
             }
         }
+
         [Fact]
         public void ProjectForAnotherModelOrTooLargeIsRefused()
         {

@@ -1,5 +1,7 @@
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using SytaRex.Model;
 using Xunit;
 
 namespace SytaRex.Tests
@@ -27,6 +29,29 @@ namespace SytaRex.Tests
             finally
             {
                 TestApp.Close(form);
+            }
+        }
+
+        [Fact]
+        public void BuilderArgumentsSetTheCurrentProjectWhenItIsConsistent()
+        {
+            InfoManager manager = InfoManager.Instance;
+            string project = TestPanel.MakeProject();
+            string iscpi = Path.Combine(project, "Sample.IScpi");
+            try
+            {
+                TestApp.Close(TestApp.Start("FROMBUILDER", iscpi));
+                Assert.False(manager.IsStandAlone);
+                Assert.Equal(new[] { iscpi, project, "Sample.ISprj", "Sample" }, new[] { manager.CurrentProjFullPath, manager.CurrentProjPath, manager.CurrentProjName, manager.CurrentProjCompile });
+
+                File.Delete(Path.Combine(project, "is7_runtime.bin"));
+                TestApp.Close(TestApp.Start("FROMBUILDER", iscpi));
+                Assert.Equal(new[] { iscpi, "", "", "" }, new[] { manager.CurrentProjFullPath, manager.CurrentProjPath, manager.CurrentProjName, manager.CurrentProjCompile });
+            }
+            finally
+            {
+                manager.IsStandAlone = true;
+                manager.CurrentProjFullPath = manager.CurrentProjPath = "";
             }
         }
     }
