@@ -26,13 +26,6 @@ namespace SytaRex.Tests
             return info;
         }
 
-        private static UsbDownloadInfo WaitForRow(FrmUsbMain form, UsbDownloadInfo before)
-        {
-            UsbDownloadInfo row = null;
-            TestApp.WaitFor(() => (row = TestApp.OnUi(form, () => form.GetUsbDownloadInfo(Port))) != before && row != null && row.SerialNo != null, 30000);
-            return row;
-        }
-
         [Fact]
         public void DownloadStoresProjectThenSendsOnlyChanges()
         {
@@ -56,7 +49,7 @@ namespace SytaRex.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(project, "project", "Sample.ISprj")), File.ReadAllBytes(Path.Combine(panel.Storage, "project", "Sample.ISprj")));
 
                 // 再起動で一度消えた行が戻ってから、同じプロジェクトをもう一度: 変わらないリソースは送られない
-                UsbDownloadInfo rebooted = WaitForRow(form, info);
+                TestApp.WaitForRow(form, Port, info);
                 DateTime old = new DateTime(2000, 1, 1);
                 foreach (string file in Directory.GetFiles(data))
                 {
@@ -67,7 +60,7 @@ namespace SytaRex.Tests
                 Assert.All(Directory.GetFiles(data), file => Assert.Equal(old, File.GetLastWriteTimeUtc(file)));
 
                 // 一つ変えて一つ消すと、変えたものだけ送られ、消したものは機器からも消える
-                WaitForRow(form, info);
+                TestApp.WaitForRow(form, Port, info);
                 TestPanel.WriteDat(project, 2, TestPanel.Bytes(2000, 99));
                 File.Delete(Path.Combine(project, "data", "00000003.dat"));
                 info = Download(form, project, true);
@@ -75,7 +68,7 @@ namespace SytaRex.Tests
                 Assert.Equal(old, File.GetLastWriteTimeUtc(Path.Combine(data, "00000001.dat")));
                 Assert.Equal(TestPanel.Bytes(2000, 99), File.ReadAllBytes(Path.Combine(data, "00000002.dat")));
                 Assert.False(File.Exists(Path.Combine(data, "00000003.dat")));
-                WaitForRow(form, info);
+                TestApp.WaitForRow(form, Port, info);
             }
             finally
             {

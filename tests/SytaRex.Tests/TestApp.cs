@@ -59,5 +59,15 @@ namespace SytaRex.Tests
                 Thread.Sleep(50);
             }
         }
+
+        /// <summary>
+        /// Waits for the port's row to be a new one with a panel answering, as after the panel rebooted.
+        /// </summary>
+        public static UsbDownloadInfo WaitForRow(FrmUsbMain form, string port, UsbDownloadInfo before)
+        {
+            UsbDownloadInfo row = null;
+            WaitFor(() => (row = OnUi(form, () => form.GetUsbDownloadInfo(port))) != before && row != null && row.SerialNo != null, 30000);
+            return row;
+        }
     }
 }
