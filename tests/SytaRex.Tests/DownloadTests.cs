@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using InfoSOSA_Platform;
 using SytaRex.Model;
 using Xunit;
@@ -11,21 +10,6 @@ namespace SytaRex.Tests
     {
         private const string Port = "/dev/ttyACM71";
 
-        private static UsbDownloadInfo Download(FrmUsbMain form, string projectDir, bool backup)
-        {
-            UsbDownloadInfo info = form.GetUsbDownloadInfo(Port);
-            info.DlStatus = UsbDownloadInfo.DownloadStatus.InitialCheck;
-            info.CompileProjName = "Sample";
-            info.ProjectName = "Sample.ISprj";
-            info.ProjSourcePath = projectDir;
-            info.ProjBackup = backup;
-            info.RetainBackup = !backup;
-            info.UsbDownloaderObj = new UsbDownloader();
-            info.DownloadThread = new Thread(() => info.UsbDownloaderObj.DownloadUsbProc(projectDir, "", Port, form)) { IsBackground = true };
-            info.DownloadThread.Start();
-            return info;
-        }
-
         [Fact]
         public void DownloadStoresProjectThenSendsOnlyChanges()
         {
@@ -34,7 +18,7 @@ namespace SytaRex.Tests
             try
             {
                 string project = TestPanel.MakeProject(TestPanel.ModelCode, 100, 70000, 500);
-                UsbDownloadInfo info = Download(form, project, true);
+                UsbDownloadInfo info = TestApp.Download(form, Port, project, true);
                 Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
                 Assert.Equal(UsbDownloadInfo.DownloadStatus.Complete, info.DlStatus);
                 string data = Path.Combine(panel.Storage, "data");
@@ -55,7 +39,7 @@ namespace SytaRex.Tests
                 {
                     File.SetLastWriteTimeUtc(file, old);
                 }
-                info = Download(form, project, true);
+                info = TestApp.Download(form, Port, project, true);
                 Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
                 Assert.All(Directory.GetFiles(data), file => Assert.Equal(old, File.GetLastWriteTimeUtc(file)));
 
@@ -63,7 +47,7 @@ namespace SytaRex.Tests
                 TestApp.WaitForRow(form, Port, info);
                 TestPanel.WriteDat(project, 2, TestPanel.Bytes(2000, 99));
                 File.Delete(Path.Combine(project, "data", "00000003.dat"));
-                info = Download(form, project, true);
+                info = TestApp.Download(form, Port, project, true);
                 Assert.Equal(string.Format(MessageTable.GetMessage("STR_63_0000"), "IS701-4", "11110001"), TestPanel.TakeMessageBox(60000));
                 Assert.Equal(old, File.GetLastWriteTimeUtc(Path.Combine(data, "00000001.dat")));
                 Assert.Equal(TestPanel.Bytes(2000, 99), File.ReadAllBytes(Path.Combine(data, "00000002.dat")));
@@ -84,7 +68,7 @@ namespace SytaRex.Tests
             FrmUsbMain form = TestApp.Start();
             try
             {
-                UsbDownloadInfo info = Download(form, TestPanel.MakeProject("0007010400000099", 100), false);
+                UsbDownloadInfo info = TestApp.Download(form, Port, TestPanel.MakeProject("0007010400000099", 100), false);
                 Assert.Equal(string.Format(MessageTable.GetMessage("ERR_52_0014"), "IS701-4", "IS701-4"), TestPanel.TakeMessageBox());
                 Assert.Equal(UsbDownloadInfo.DownloadStatus.Error, info.DlStatus);
 
@@ -93,7 +77,7 @@ namespace SytaRex.Tests
                 {
                     fs.SetLength(17 * 1024 * 1024);
                 }
-                Download(form, project, false);
+                TestApp.Download(form, Port, project, false);
                 Assert.StartsWith(MessageTable.GetMessage("ERR_52_0025"), TestPanel.TakeMessageBox());
                 Assert.Empty(Directory.GetFiles(Path.Combine(panel.Storage, "data")));
             }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using SytaRex.Model;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -68,6 +69,24 @@ namespace SytaRex.Tests
             UsbDownloadInfo row = null;
             WaitFor(() => (row = OnUi(form, () => form.GetUsbDownloadInfo(port))) != before && row != null && row.SerialNo != null, 30000);
             return row;
+        }
+
+        /// <summary>
+        /// What the row's button and the transfer dialog hand on, then DownloadUsbProc on its thread.
+        /// </summary>
+        public static UsbDownloadInfo Download(FrmUsbMain form, string port, string projectDir, bool backup)
+        {
+            UsbDownloadInfo info = OnUi(form, () => form.GetUsbDownloadInfo(port));
+            info.DlStatus = UsbDownloadInfo.DownloadStatus.InitialCheck;
+            info.CompileProjName = "Sample";
+            info.ProjectName = "Sample.ISprj";
+            info.ProjSourcePath = projectDir;
+            info.ProjBackup = backup;
+            info.RetainBackup = !backup;
+            info.UsbDownloaderObj = new UsbDownloader();
+            info.DownloadThread = new Thread(() => info.UsbDownloaderObj.DownloadUsbProc(projectDir, "", port, form)) { IsBackground = true };
+            info.DownloadThread.Start();
+            return info;
         }
     }
 }
