@@ -28,9 +28,19 @@ namespace SytaRex.Tests
             return panel;
         }
 
+        private static readonly string Root = Path.Combine(Path.GetTempPath(), "sytarex-tests");
+
+        static TestPanel()
+        {
+            if (Directory.Exists(Root))
+            {
+                Directory.Delete(Root, true);
+            }
+        }
+
         public static string NewFolder()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "sytarex-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
         }
