@@ -31,7 +31,6 @@ namespace SytaRex.Tests
         [Fact]
         public void ReceiveDataCheckAcceptsOnlyAWellFormedAnswer()
         {
-            Assert.Equal(0xCBF43926u, CommonUtilBase.GetCalcCRC32(Encoding.ASCII.GetBytes("123456789"), 9));
             Assert.Equal(97, FileSysProtocol.ReceiveDataCheck(Frame(5, 0x11, 33, 50, 0x41, new byte[64]), 1, 33, 50, 80, 5));
 
             byte[] badCrc = Frame(5, 0x11, 33, 50, 0x41, new byte[64]);

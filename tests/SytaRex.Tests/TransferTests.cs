@@ -47,11 +47,11 @@ namespace SytaRex.Tests
             ComboBox fileName = (ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fileDialog);
             Button open = (Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(fileDialog);
             TestApp.WaitFor(() => open.IsHandleCreated && TestApp.OnUi(open, () => open.Visible), 10000);
-            TestApp.OnUi(open, () =>
+            open.BeginInvoke(new Action(() =>
             {
                 fileName.Text = file;
                 open.PerformClick();
-            });
+            }));
         }
 
         [Fact]
@@ -68,6 +68,8 @@ namespace SytaRex.Tests
 
                 string broken = TestPanel.MakeProject();
                 File.Delete(Path.Combine(broken, "project", "Sample.ISprj"));
+                // 参照はプロジェクトのフォルダから開く (Mono のファイルダイアログは無いフォルダでは開けない)
+                InfoManager.Instance.CurrentProjPath = broken;
                 Browse(dialog, Path.Combine(broken, "Sample.IScpi"));
                 Assert.Equal(MessageTable.GetMessage("ERR_52_0022"), TestPanel.TakeMessageBox());
                 Assert.Equal("", TestApp.OnUi(dialog, () => Find<TextBox>(dialog, "TxtSourcePath").Text));
@@ -106,7 +108,7 @@ namespace SytaRex.Tests
             {
                 UsbDownloadInfo info = TestApp.OnUi(form, () => form.GetUsbDownloadInfo(Port));
                 FrmUsbTransfer dialog = ClickRow(form, "44440002");
-                Assert.Equal(project, TestApp.OnUi(dialog, () => Find<TextBox>(dialog, "TxtSourcePath").Text));
+                TestApp.WaitFor(() => TestApp.OnUi(dialog, () => Find<TextBox>(dialog, "TxtSourcePath").Text) == project, 5000);
                 Click(Find<Button>(dialog, "BtnCancelDownload"));
                 TestApp.WaitFor(() => !Application.OpenForms.OfType<FrmUsbTransfer>().ToArray().Contains(dialog), 5000);
                 Assert.Equal(UsbDownloadInfo.DownloadStatus.Idle, info.DlStatus);
