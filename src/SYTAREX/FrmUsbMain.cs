@@ -292,7 +292,7 @@ namespace SytaRex
                                 devToDelete.FSProtocol.PortClose(true);
                                 m_usbDownloadDataList.Remove(devToDelete);
 
-                                this.Invoke(new Action(() =>
+                                this.BeginInvoke(new Action(() =>
                                 {
                                     this.RemoveListViewItems(devToDelete);
                                 }));
@@ -376,7 +376,7 @@ namespace SytaRex
                             }
                         }
                     }
-                    this.Invoke(new Action(delegate ()
+                    this.BeginInvoke(new Action(delegate ()
                     {
                         updateListViewMain(null);
                     }));

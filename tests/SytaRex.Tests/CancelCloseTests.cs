@@ -41,6 +41,30 @@ namespace SytaRex.Tests
         }
 
         [Fact]
+        public void CancelFirstSeenAfterTheLastDeleteBatchAbortsTheTransfer()
+        {
+            PanelDevice.PanelDevice panel = TestPanel.Start(Port, "55550004");
+            File.WriteAllBytes(Path.Combine(panel.Storage, "data", "00000009.dat"), TestPanel.Bytes(100, 9));
+            FrmUsbMain form = TestApp.Start();
+            try
+            {
+                // 送るリソースが無いので、中止は機器から消すリソースのまとめ送信の後で初めて見られる
+                TestApp.OnUi(form, () => form.GetUsbDownloadInfo(Port)).CancelDownload = true;
+                UsbDownloadInfo info = TestApp.Download(form, Port, TestPanel.MakeProject(), false);
+                Assert.Equal(MessageTable.GetMessage("STR_52_0043"), TestPanel.TakeMessageBox());
+                Assert.True(info.DownloadThread.Join(10000));
+                Assert.Equal(UsbDownloadInfo.DownloadStatus.Complete, info.DlStatus);
+                Assert.True(File.Exists(Path.Combine(panel.Storage, "data", "00000009.dat")));
+            }
+            finally
+            {
+                panel.Stop();
+                TestApp.WaitFor(() => TestApp.OnUi(form, () => form.GetUsbDownloadInfo(Port)) == null, 10000);
+                TestApp.Close(form);
+            }
+        }
+
+        [Fact]
         public void CloseIsRefusedWhileBusyAndStopsMonitoringAfter()
         {
             PanelDevice.PanelDevice panel = TestPanel.Start(Port, "55550002");

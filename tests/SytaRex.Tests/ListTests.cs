@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using InfoSOSA_Platform;
 using Xunit;
@@ -45,6 +48,36 @@ namespace SytaRex.Tests
                 panel = null;
                 TestApp.WaitFor(() => Serials(form).Length == 0, 10000);
                 Assert.Null(TestApp.OnUi(form, () => form.GetUsbDownloadInfo("/dev/ttyACM73")));
+
+                // 抜いた処理が一覧をロックしている間、UI スレッドが同じロックを待っていても(リフレッシュのように)止まらない
+                panel = TestPanel.Start("/dev/ttyACM73", "33330002");
+                TestApp.WaitFor(() => Serials(form).SequenceEqual(new[] { "33330002" }), 10000);
+                object list = typeof(FrmUsbMain).GetField("m_usbDownloadDataList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                MethodInfo detect = typeof(FrmUsbMain).GetMethod("DetectUsbSerial", BindingFlags.NonPublic | BindingFlags.Instance);
+                ManualResetEvent locked = new ManualResetEvent(false), go = new ManualResetEvent(false);
+                Thread monitor = new Thread(() =>
+                {
+                    lock (list)
+                    {
+                        locked.Set();
+                        go.WaitOne();
+                        detect.Invoke(form, new object[] { new PortsChangedArgs(UsbDeviceDetect.GetConnectedUsbDevices()) });
+                    }
+                });
+                monitor.Start();
+                locked.WaitOne();
+                panel.Stop();
+                panel = null;
+                form.BeginInvoke(new Action(() => { lock (list) { } }));
+                Thread.Sleep(500);
+                go.Set();
+                bool returned = monitor.Join(5000);
+                if (!returned)
+                {
+                    monitor.Abort();
+                }
+                Assert.True(returned, "the unplug waited for the UI thread, which waited for the list");
+                TestApp.WaitFor(() => Serials(form).Length == 0, 10000);
             }
             finally
             {

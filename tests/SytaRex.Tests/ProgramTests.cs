@@ -38,15 +38,18 @@ namespace SytaRex.Tests
             InfoManager manager = InfoManager.Instance;
             string project = TestPanel.MakeProject();
             string iscpi = Path.Combine(project, "Sample.IScpi");
+            string path = "", name = "", compile = "";
             try
             {
                 TestApp.Close(TestApp.Start("FROMBUILDER", iscpi));
                 Assert.False(manager.IsStandAlone);
                 Assert.Equal(new[] { iscpi, project, "Sample.ISprj", "Sample" }, new[] { manager.CurrentProjFullPath, manager.CurrentProjPath, manager.CurrentProjName, manager.CurrentProjCompile });
+                Assert.True(manager.GenerateProjInfo(iscpi, ref path, ref name, ref compile));
 
                 File.Delete(Path.Combine(project, "is7_runtime.bin"));
                 TestApp.Close(TestApp.Start("FROMBUILDER", iscpi));
                 Assert.Equal(new[] { iscpi, "", "", "" }, new[] { manager.CurrentProjFullPath, manager.CurrentProjPath, manager.CurrentProjName, manager.CurrentProjCompile });
+                Assert.False(manager.GenerateProjInfo(iscpi, ref path, ref name, ref compile));
             }
             finally
             {

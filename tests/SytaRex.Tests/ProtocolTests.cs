@@ -73,10 +73,10 @@ namespace SytaRex.Tests
         {
             FileSysProtocol protocol = new FileSysProtocol();
             string serial = "", model = "", code = "", osd = "";
-            protocol.ParseResponseGMI(Answer("GMI,00000042,IS701-4,0007010400000001,2.6.0.1"), ref serial, ref model, ref code, ref osd);
+            Assert.True(protocol.ParseResponseGMI(Answer("GMI,00000042,IS701-4,0007010400000001,2.6.0.1"), ref serial, ref model, ref code, ref osd));
             Assert.Equal(new[] { "00000042", "IS701-4", "0007010400000001", "2.6.0.1" }, new[] { serial, model, code, osd });
             serial = "";
-            protocol.ParseResponseGMI(Answer("GMI,00000042,IS701-4"), ref serial, ref model, ref code, ref osd);
+            Assert.False(protocol.ParseResponseGMI(Answer("GMI,00000042,IS701-4"), ref serial, ref model, ref code, ref osd));
             Assert.Equal("", serial);
 
             int result = -1;

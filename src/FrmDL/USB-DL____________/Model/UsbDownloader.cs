@@ -1126,7 +1126,7 @@ namespace SytaRex.Model
                     if (canselFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
-                        TransAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum, p_Info[ptr]);
+                        TransAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum, p_Info[Math.Max(ptr, 0)]);
                     }
 
                     wcnt = 0;

@@ -1308,6 +1308,7 @@ namespace SytaRex.Model
                 _builderModel = msgs[2]; // buider fixed model number
                 _modelCode = msgs[3]; // model code
                 _osdVersion = msgs[4]; // OSD version   
+                ret = true;
             }
             catch (Exception e)
             {

@@ -51,6 +51,7 @@ namespace SytaRex.Model
 
             _ProjCompile = System.IO.Path.GetFileNameWithoutExtension(_FullPath);
             _ProjPath = System.IO.Path.GetDirectoryName(_FullPath);
+            ret = true;
             return ret;
         }
     }
