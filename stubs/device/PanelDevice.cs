@@ -68,6 +68,7 @@ namespace PanelDevice
         [DllImport("libc")] private static extern void cfmakeraw(byte[] termios);
         [DllImport("libc", SetLastError = true)] private static extern int symlink(string target, string link);
         [DllImport("libc", SetLastError = true)] private static extern int unlink(string path);
+        [DllImport("libc", SetLastError = true)] private static extern IntPtr readlink(string path, byte[] buf, IntPtr size);
         private const int O_RDWR = 2, O_NOCTTY = 0x100;
         #endregion
 
@@ -105,6 +106,17 @@ namespace PanelDevice
 
         private void Link()
         {
+            // 止めずに殺されたスタンドインのリンク(無い擬似端末か、この擬似端末を指す)は消す(同じパネルが二つのポートに見えないように)
+            byte[] buf = new byte[128];
+            foreach (string stale in Directory.GetFiles(Path.GetDirectoryName(PortPath)))
+            {
+                int n = (int)readlink(stale, buf, (IntPtr)buf.Length);
+                string target = n > 0 ? Encoding.ASCII.GetString(buf, 0, n) : "";
+                if (target == m_slavePath || target.StartsWith("/dev/pts/") && !File.Exists(target))
+                {
+                    unlink(stale);
+                }
+            }
             unlink(PortPath);
             if (symlink(m_slavePath, PortPath) != 0)
             {
