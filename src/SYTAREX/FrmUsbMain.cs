@@ -346,7 +346,7 @@ namespace SytaRex
                                 bool sameDevice = false;
                                 foreach (var item in m_usbDownloadDataList)
                                 {
-                                    if (item.SerialNo.Equals(currentDevItem.SerialNo)
+                                    if (!string.IsNullOrEmpty(item.SerialNo) && item.SerialNo.Equals(currentDevItem.SerialNo)
                                     && item.ModelCode.Equals(currentDevItem.ModelCode)
                                     && !item.LocationID.Equals(currentDevItem.LocationID))
                                     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using InfoSOSA_Platform;
@@ -78,13 +79,23 @@ namespace SytaRex.Tests
                 }
                 Assert.True(returned, "the unplug waited for the UI thread, which waited for the list");
                 TestApp.WaitFor(() => Serials(form).Length == 0, 10000);
+
+                // 応答しないポートの行があっても、後から挿したパネルは一覧に出る
+                symlink(TestPanel.NewFolder() + "/none", "/dev/ttyACM76");
+                TestApp.WaitFor(() => Serials(form).SequenceEqual(new[] { "" }), 10000);
+                panel = TestPanel.Start("/dev/ttyACM73", "33330003");
+                TestApp.WaitFor(() => Serials(form).Contains("33330003"), 10000);
             }
             finally
             {
+                unlink("/dev/ttyACM76");
                 panel?.Stop();
                 TestApp.Close(form);
             }
         }
+
+        [DllImport("libc")] private static extern int symlink(string target, string link);
+        [DllImport("libc")] private static extern int unlink(string path);
 
         [Fact]
         public void ComparerTellsChangedPortListFromReorderedOne()
