@@ -280,7 +280,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendStartAuthentiCation(bool bExecute = false)   // SAC sending 
+        public bool SendStartAuthentication(bool bExecute = false)   // SAC sending 
         {
             try
             {
@@ -303,7 +303,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendEndAuthentiCation(bool bExecute = false)   // EAC sending
+        public bool SendEndAuthentication(bool bExecute = false)   // EAC sending
         {
             try
             {
@@ -323,7 +323,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendGetPHase()    //GPH(phase) sending
+        public bool SendGetPhase()    //GPH(phase) sending
         {
             try
             {
@@ -342,7 +342,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendGetHaShdata()                   //GHS(hashdata) sending
+        public bool SendGetHashData()                   //GHS(hashdata) sending
         {
             try
             {
@@ -361,7 +361,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendSYstemSiochange()  // SYS(system sio change) sending
+        public bool SendSystemSioChange()  // SYS(system sio change) sending
         {
             try
             {
@@ -380,7 +380,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendSYstemBacklightchange() // SYB(system backlight change) sending
+        public bool SendSystemBacklightChange() // SYB(system backlight change) sending
         {
             try
             {
@@ -399,7 +399,7 @@ namespace SytaRex.Model
             }
         }
 
-        public bool SendSyncDaTa()  // SDT(sync data) sending
+        public bool SendSyncData()  // SDT(sync data) sending
         {
             try
             {
@@ -438,7 +438,7 @@ namespace SytaRex.Model
 
         }
 
-        public bool SendReSeTdevice()   // RST(reset) sending
+        public bool SendResetDevice()   // RST(reset) sending
         {
             try
             {
@@ -520,7 +520,7 @@ namespace SytaRex.Model
             if ((comp != null) && (sDLen > comp.Length))
             {
                 sDLen = comp.Length;
-                _type = _type | (int)0x80;
+                _type = _type | 0x80;
             }
             else
             {
@@ -626,7 +626,7 @@ namespace SytaRex.Model
         {
             try
             {
-                int res = 97;   // success
+                int res = (int)RecvMsgType.MSG_ACK;   // success
 
                 // check header '0x80 0x81'
                 if (0x8180 != GetIntFromBuff(readData, 0, 2))
@@ -729,7 +729,7 @@ namespace SytaRex.Model
                     res = 110;  // nack
                 }
 
-                if ((res == 97) && (p_cmnd == 0x34))
+                if ((res == (int)RecvMsgType.MSG_ACK) && (p_cmnd == 0x34))
                 {
                     if (readData[10] == 0x33)
                     {
@@ -879,7 +879,7 @@ namespace SytaRex.Model
                                     if (byteArray.Length > recv_count)    // delete receive buffer if receive big file continuosly
                                         byteArray[recv_count++] = (byte)RecvVal;
 
-                                    if (RecvVal == 0x02)    // STX
+                                    if (RecvVal == STX)
                                     {
                                         isRecvStart = true;
                                         recv_count = 0;
@@ -933,12 +933,12 @@ namespace SytaRex.Model
                                             isBufferOver = true;
                                         }
 
-                                        if (RecvVal == 0x02)    // STX  
+                                        if (RecvVal == STX)
                                         {
                                             recv_count = 0;
                                             byteArray[recv_count++] = (byte)RecvVal;
                                         }
-                                        else if (RecvVal == 0x03)    // ETX
+                                        else if (RecvVal == ETX)
                                         {
                                             eRet = CommUtil.ErrorCode.NoError; //end of received data
                                             break;
@@ -1030,7 +1030,7 @@ namespace SytaRex.Model
 
                         switch (ReceiveDataCheck(p_rcvBuff, p_Msg, p_Mode, p_Cmd, p_Type, p_Seq - 1))
                         {
-                            case 97:    // success
+                            case (int)RecvMsgType.MSG_ACK:    // success
                                 ret = SENDandRECV_RES_NORMAL;
                                 break;
                             case 114:   // retry
@@ -1129,7 +1129,7 @@ namespace SytaRex.Model
 
                         switch (ReceiveDataCheck(p_rcvBuff, p_Msg, p_Mode, p_Cmd, p_Type, p_RecvSeq))
                         {
-                            case 97:    // success
+                            case (int)RecvMsgType.MSG_ACK:    // success
                                 ret = SENDandRECV_RES_NORMAL;
                                 break;
                             case 114:   // retry
@@ -1193,31 +1193,31 @@ namespace SytaRex.Model
                                 break;
 
                             case CommandType.CMD_SAC:
-                                sendres = SendStartAuthentiCation();
+                                sendres = SendStartAuthentication();
                                 break;
 
                             case CommandType.CMD_EAC:
-                                sendres = SendEndAuthentiCation();
+                                sendres = SendEndAuthentication();
                                 break;
 
                             case CommandType.CMD_GPH:
-                                sendres = SendGetPHase();
+                                sendres = SendGetPhase();
                                 break;
 
                             case CommandType.CMD_GHS:
-                                sendres = SendGetHaShdata();
+                                sendres = SendGetHashData();
                                 break;
 
                             case CommandType.CMD_SYS:
-                                sendres = SendSYstemSiochange();
+                                sendres = SendSystemSioChange();
                                 break;
 
                             case CommandType.CMD_SYB:
-                                sendres = SendSYstemBacklightchange();
+                                sendres = SendSystemBacklightChange();
                                 break;
 
                             case CommandType.CMD_SDT:
-                                sendres = SendSyncDaTa();
+                                sendres = SendSyncData();
                                 break;
 
                             case CommandType.CMD_ROR:
@@ -1225,7 +1225,7 @@ namespace SytaRex.Model
                                 break;
 
                             case CommandType.CMD_RST:
-                                sendres = SendReSeTdevice();
+                                sendres = SendResetDevice();
                                 break;
                             case CommandType.CMD_USD:
                                 sendres = SendUSBSerialDownload();

@@ -303,7 +303,7 @@ namespace SytaRex.View
                 byte[] readData = new byte[1024];
                 int err = 0;
 
-                m_fileProtocol.SendStartAuthentiCation(true);
+                m_fileProtocol.SendStartAuthentication(true);
                 MessageBox.Show(err.ToString());
 
                 m_fileProtocol.PortClose(true);
@@ -328,7 +328,7 @@ namespace SytaRex.View
                 byte[] readData = new byte[1024];
                 int err = 0;
 
-                m_fileProtocol.SendEndAuthentiCation(true);
+                m_fileProtocol.SendEndAuthentication(true);
                 MessageBox.Show(err.ToString());
 
                 m_fileProtocol.PortClose(true);
@@ -390,7 +390,7 @@ namespace SytaRex.View
         /// <param name="e">イベント引数</param>
         private void btnSYS_Click(object sender, EventArgs e)
         {
-            m_fileProtocol.SendSYstemSiochange();
+            m_fileProtocol.SendSystemSioChange();
         }
 
         /// <summary>
