@@ -59,7 +59,7 @@ namespace SytaRex.Model
         private System.Diagnostics.Stopwatch m_ProgressWait = new Stopwatch();
 
         //キャンセルのチェック用
-        private bool canselFlag = false;
+        private bool cancelFlag = false;
         private bool endFlag = false;
         private long TrnsSize = 0;
         private String[] TrnsFiles = null;
@@ -70,10 +70,10 @@ namespace SytaRex.Model
         private FileInfo ProjectBackupFileInfo;
 
         //プロジェクトデータバイナリの総数
-        private int toCunt = 0;
+        private int toCount = 0;
 
         //リソースファイルの総数
-        private int frCunt = 0;
+        private int frCount = 0;
 
         //送信すべきファイルリスト
         private ResourceInfo[] frInfo = null;
@@ -102,7 +102,7 @@ namespace SytaRex.Model
             public int tMode;
             public string fName;
             public int rCode;
-            public int bCunt;
+            public int bCount;
             public int CRC32;
 
             public ResourceInfo()
@@ -144,14 +144,14 @@ namespace SytaRex.Model
 
             try
             {
-                string ur1 = "";
+                string sizeText = "";
                 xml.Load(pFilePath);
                 XmlNodeList nodeList = xml.SelectNodes("/Data/Setting/FROMSize");
                 foreach (XmlNode node in nodeList)
                 {
-                    ur1 = node.InnerText;
+                    sizeText = node.InnerText;
                 }
-                FromSize = int.Parse(ur1);
+                FromSize = int.Parse(sizeText);
             }
             catch
             {
@@ -231,14 +231,14 @@ namespace SytaRex.Model
                                 break;
                             case DownloadTask.USB_SERIAL_DOWNLOAD:
                                 //転送開始
-                                _deviceInfo.ProgressTrans = 2;
+                                _deviceInfo.ProgressTrans = PROGRESS_AUTH;
                                 result = TaskUSBSerialDownload(_deviceInfo, ref _errorMessage, _formUsbMain, _deviceLocationId, ciprInfo);
                                 if (result)
                                 {
                                     useflag = true;
                                 }
 
-                                if (canselFlag)
+                                if (cancelFlag)
                                 {
                                     Thread.CurrentThread.Interrupt();
                                     return;
@@ -327,7 +327,7 @@ namespace SytaRex.Model
                 }
                 finally
                 {
-                    canselFlag = false;
+                    cancelFlag = false;
                     endFlag = false;
 
                     //デバイスとの切断
@@ -351,7 +351,7 @@ namespace SytaRex.Model
             }
 
         }
-        private void CheckPressedCancel(string _deviceLocationId, FrmUsbMain _formUsbMain, ref bool canselFlag)
+        private void CheckPressedCancel(string _deviceLocationId, FrmUsbMain _formUsbMain, ref bool cancelFlag)
         {
             UsbDownloadInfo _deviceInfo = _formUsbMain.GetUsbDownloadInfo(_deviceLocationId);
             if (_deviceInfo == null)
@@ -359,7 +359,7 @@ namespace SytaRex.Model
                 Thread.CurrentThread.Interrupt();
                 return;
             }
-            canselFlag = _deviceInfo.CancelDownload;
+            cancelFlag = _deviceInfo.CancelDownload;
         }
 
         /// <summary>
@@ -442,7 +442,7 @@ namespace SytaRex.Model
                 //ファームウェアの取得
                 runtimeVersion = pFirmItem.Version;
 
-                //data内のdatファイルのファイルサイズを計算de送信待ち行列へ
+                //data内のdatファイルのファイルサイズを計算で送信待ち行列へ
                 srcDIR = Path.Combine(sourcePath, "data");
                 TrnsFiles = Directory.GetFiles(srcDIR, "*.dat");
                 TrnsSize = 0;
@@ -532,7 +532,7 @@ namespace SytaRex.Model
                 }
 
                 //転送開始
-                _deviceInfo.ProgressTrans = 2;
+                _deviceInfo.ProgressTrans = PROGRESS_AUTH;
             }
             catch (Exception ex)
             {
@@ -731,12 +731,12 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 80;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            int ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            int ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_MC_CONF);
             if (ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
             {
@@ -808,25 +808,25 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             // 処理中のステータスを更新
             _deviceInfo.DlStatus = UsbDownloadInfo.DownloadStatus.AuthComplete;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
             if (ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
             {
                 ////機体のリソース数の取得
-                toCunt = DataField[15] << 24
+                toCount = DataField[15] << 24
                                             | DataField[14] << 16
                                             | DataField[13] << 8
                                             | DataField[12];
-                toInfo = new ResourceInfo[toCunt];
-                for (int num = 0; num < toCunt; num++)
+                toInfo = new ResourceInfo[toCount];
+                for (int num = 0; num < toCount; num++)
                 {
                     toInfo[num] = new ResourceInfo();
                 }
@@ -843,12 +843,12 @@ namespace SytaRex.Model
             byte[] wkSend = new byte[8];
 
             //サイズ分ループさせて解析
-            for (int toi = 0; toi < toCunt; toi = toi + 200)
+            for (int toi = 0; toi < toCount; toi = toi + 200)
             {
                 int toResCnt = 200;
-                if (toResCnt > toCunt - toi)
+                if (toResCnt > toCount - toi)
                 {
-                    toResCnt = toCunt - toi;
+                    toResCnt = toCount - toi;
                 }
 
                 wkSend.Initialize();
@@ -873,7 +873,7 @@ namespace SytaRex.Model
                             int toNum = toi + reci;
                             int bytenum = 16 + reci * 12;
                             toInfo[toNum].rCode = DownloadUtil.GetIntFromBuff(wkRecv, bytenum, 4);
-                            toInfo[toNum].bCunt = DownloadUtil.GetIntFromBuff(wkRecv, bytenum + 4, 4);
+                            toInfo[toNum].bCount = DownloadUtil.GetIntFromBuff(wkRecv, bytenum + 4, 4);
                             toInfo[toNum].CRC32 = DownloadUtil.GetIntFromBuff(wkRecv, bytenum + 8, 4);
                             toInfo[toNum].fName = toInfo[toNum].rCode.ToString("X8");
                         }
@@ -897,12 +897,12 @@ namespace SytaRex.Model
         private void ResourceSProc(UsbDownloadInfo _deviceInfo, FrmUsbMain _formUsbMain, ref String ErrMessage)
         {
             //送信リストファイルカウント
-            frCunt = TrnsFiles.Length;
-            frInfo = new ResourceInfo[frCunt];
+            frCount = TrnsFiles.Length;
+            frInfo = new ResourceInfo[frCount];
 
             //送信リストの初期化
             int num = 0;
-            for (; num < frCunt; num++)
+            for (; num < frCount; num++)
             {
                 AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                 frInfo[num] = new ResourceInfo();
@@ -918,7 +918,7 @@ namespace SytaRex.Model
                 BinaryReader br = new BinaryReader(fs);
 
                 frInfo[num].rCode = br.ReadInt32();
-                frInfo[num].bCunt = br.ReadInt32();
+                frInfo[num].bCount = br.ReadInt32();
                 frInfo[num].CRC32 = br.ReadInt32();
 
                 br.Close();
@@ -931,17 +931,17 @@ namespace SytaRex.Model
         private void ResourceMProc(UsbDownloadInfo _deviceInfo, FrmUsbMain _formUsbMain, ref String ErrMessage)
         {
             //機体リストループ
-            for (int toi = 0; toi < toCunt; toi++)
+            for (int toi = 0; toi < toCount; toi++)
             {
                 AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                 toInfo[toi].tMode = 2;
 
                 //送信リストループ
-                for (int fri = 0; fri < frCunt; fri++)
+                for (int fri = 0; fri < frCount; fri++)
                 {
                     if (toInfo[toi].rCode == frInfo[fri].rCode)
                     {
-                        if (toInfo[toi].bCunt == frInfo[fri].bCunt
+                        if (toInfo[toi].bCount == frInfo[fri].bCount
                                         && toInfo[toi].CRC32 == frInfo[fri].CRC32)
                         {
                             toInfo[toi].tMode = 9;
@@ -957,17 +957,17 @@ namespace SytaRex.Model
             }
 
             // 送信リストループ
-            for (int fri = 0; fri < frCunt; fri++)
+            for (int fri = 0; fri < frCount; fri++)
             {
                 AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                 frInfo[fri].tMode = 0;
 
                 //機体リストループ
-                for (int toi = 0; toi < toCunt; toi++)
+                for (int toi = 0; toi < toCount; toi++)
                 {
                     if (frInfo[fri].rCode == toInfo[toi].rCode)
                     {
-                        if (frInfo[fri].bCunt == toInfo[toi].bCunt
+                        if (frInfo[fri].bCount == toInfo[toi].bCount
                                         && frInfo[fri].CRC32 == toInfo[toi].CRC32)
                         {
                             frInfo[fri].tMode = 9;
@@ -992,12 +992,12 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 16;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
             return ret;
@@ -1029,23 +1029,23 @@ namespace SytaRex.Model
             DataField_s[5] = (byte)(p_Info.rCode >> 8 & 0x000000FF);
             DataField_s[6] = (byte)(p_Info.rCode >> 16 & 0x000000FF);
             DataField_s[7] = (byte)(p_Info.rCode >> 24 & 0x000000FF);
-            DataField_s[8] = (byte)(p_Info.bCunt >> 0 & 0x000000FF);
-            DataField_s[9] = (byte)(p_Info.bCunt >> 8 & 0x000000FF);
-            DataField_s[10] = (byte)(p_Info.bCunt >> 16 & 0x000000FF);
-            DataField_s[11] = (byte)(p_Info.bCunt >> 24 & 0x000000FF);
+            DataField_s[8] = (byte)(p_Info.bCount >> 0 & 0x000000FF);
+            DataField_s[9] = (byte)(p_Info.bCount >> 8 & 0x000000FF);
+            DataField_s[10] = (byte)(p_Info.bCount >> 16 & 0x000000FF);
+            DataField_s[11] = (byte)(p_Info.bCount >> 24 & 0x000000FF);
             DataField_s[12] = (byte)(p_Info.CRC32 >> 0 & 0x000000FF);
             DataField_s[13] = (byte)(p_Info.CRC32 >> 8 & 0x000000FF);
             DataField_s[14] = (byte)(p_Info.CRC32 >> 16 & 0x000000FF);
             DataField_s[15] = (byte)(p_Info.CRC32 >> 24 & 0x000000FF);
-            int Timeout = DataSize_s + 16;
+            int SendSize = DataSize_s + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, SendSize,
                                         ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -1081,13 +1081,13 @@ namespace SytaRex.Model
             byte[] DataField_r = new byte[DataSize_r];
             byte[] DataField_s = new byte[4 + 4 + 12 * 200 + 16];
 
-            if (toCunt == 0)
+            if (toCount == 0)
             {
                 return ret;
             }
 
             //削除対象のリソースをまとめて送信
-            int ptr = toCunt - 1;
+            int ptr = toCount - 1;
             for (; ; )
             {
                 if (wcnt < 200 && 0 <= ptr)
@@ -1096,7 +1096,7 @@ namespace SytaRex.Model
                     {
                         int datanum = 4 + 4 + 12 * wcnt;
                         DownloadUtil.SetBuffFromInt(ref DataField_s, datanum, p_Info[ptr].rCode, 4);
-                        DownloadUtil.SetBuffFromInt(ref DataField_s, datanum + 4, p_Info[ptr].bCunt, 4);
+                        DownloadUtil.SetBuffFromInt(ref DataField_s, datanum + 4, p_Info[ptr].bCount, 4);
                         DownloadUtil.SetBuffFromInt(ref DataField_s, datanum + 8, p_Info[ptr].CRC32, 4);
                         wcnt++;
                         ptr--;
@@ -1122,8 +1122,8 @@ namespace SytaRex.Model
                     ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, SendSize, 0, 0,
                                         ref DataField_r, 0, DataSize_r, (uint)WaitTime);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                         TransAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum, p_Info[Math.Max(ptr, 0)]);
@@ -1166,7 +1166,7 @@ namespace SytaRex.Model
             SendRscNum = 0;
             RecvRscNum = 0;
 
-            int FileHopps = 12;
+            int FileOffset = 12;
             int FileSize = FileDataN.Length - 12;
             int PackSize = 65463;
             int CntNum = FileSize / PackSize + 1;
@@ -1189,8 +1189,8 @@ namespace SytaRex.Model
                 {
                     wkbyteArray[8] = 0;
                 }
-                Array.ConstrainedCopy(FileDataN, FileHopps, wkbyteArray, 9, PakgSize);
-                FileHopps += PakgSize;
+                Array.ConstrainedCopy(FileDataN, FileOffset, wkbyteArray, 9, PakgSize);
+                FileOffset += PakgSize;
                 FileSize -= PakgSize;
                 PakgSize += 9;
 
@@ -1201,8 +1201,8 @@ namespace SytaRex.Model
                     //送信
                     ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, wkbyteArray, ref DataField_r, 0, ref outSeqNum);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                     }
@@ -1298,8 +1298,8 @@ namespace SytaRex.Model
                 //RecvSeqNumから受信待ちをする
                 ret = _deviceInfo.FSProtocol.SENDandRECV(msg, mode, cmd, type, ref SendSeqNum, null, ref byteArray, T_O_NOACC, ref RecvSeqNum);
 
-                CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                if (canselFlag)
+                CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                if (cancelFlag)
                 {
                     ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 }
@@ -1329,21 +1329,21 @@ namespace SytaRex.Model
             int msgType = 35;// ＦＳへの要求種別固定値
             int cmdtype = 52;
             int cmddetail = 85;
-            int DataSize_s = 24;
-            int DataSize_r = 4;
-            byte[] DataField_s = new byte[DataSize_s];
+            int DataSize_r = 24;
+            int DataSize_s = 4;
             byte[] DataField_r = new byte[DataSize_r];
-            DataField_r.Initialize();
-            DataField_r[0] = (byte)(p_Info.rCode >> 0 & 0x000000FF);
-            DataField_r[1] = (byte)(p_Info.rCode >> 8 & 0x000000FF);
-            DataField_r[2] = (byte)(p_Info.rCode >> 16 & 0x000000FF);
-            DataField_r[3] = (byte)(p_Info.rCode >> 24 & 0x000000FF);
-            int Timeout = DataSize_r + 16;
+            byte[] DataField_s = new byte[DataSize_s];
+            DataField_s.Initialize();
+            DataField_s[0] = (byte)(p_Info.rCode >> 0 & 0x000000FF);
+            DataField_s[1] = (byte)(p_Info.rCode >> 8 & 0x000000FF);
+            DataField_s[2] = (byte)(p_Info.rCode >> 16 & 0x000000FF);
+            DataField_s[3] = (byte)(p_Info.rCode >> 24 & 0x000000FF);
+            int SendSize = DataSize_s + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_r, DataSize_r, 0, Timeout,
-                                        ref DataField_s, 0, DataSize_s, T_O_NOACC);
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, SendSize,
+                                        ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
             ////ユーザーキャンセルのメッセージ
             System.Windows.Forms.MessageBox.Show(MessageTable.GetMessage("STR_52_0043"), MessageTable.GetResString(_formUsbMain.Name, _formUsbMain.Name), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
@@ -1360,11 +1360,11 @@ namespace SytaRex.Model
             int msgType = 38;// ＦＳへの要求種別固定値
             int cmdtype = 49;
             int cmddetail = 82;
-            int DataSize_s = 24;
-            int DataSize_r = 8;
-            byte[] DataField_s = new byte[DataSize_s];
+            int DataSize_r = 24;
+            int DataSize_s = 8;
             byte[] DataField_r = new byte[DataSize_r];
-            int Timeout = DataSize_r + 16;
+            byte[] DataField_s = new byte[DataSize_s];
+            int SendSize = DataSize_s + 16;
 
             //ランタイムファイル内容を一次配列に格納
             FileStream fs = new FileStream(runtimeFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -1375,22 +1375,22 @@ namespace SytaRex.Model
 
             //ランタイムCRC32をコードにして格納
             int codeCRC32 = (int)CommonUtilBase.GetCalcCRC32(FileDataN, (uint)tsize_a);
-            DataField_r[0] = (byte)((tsize_a >> 0) & 0x000000ff);
-            DataField_r[1] = (byte)((tsize_a >> 8) & 0x000000ff);
-            DataField_r[2] = (byte)((tsize_a >> 16) & 0x000000ff);
-            DataField_r[3] = (byte)((tsize_a >> 24) & 0x000000ff);
-            DataField_r[4] = (byte)((codeCRC32 >> 0) & 0x000000ff);
-            DataField_r[5] = (byte)((codeCRC32 >> 8) & 0x000000ff);
-            DataField_r[6] = (byte)((codeCRC32 >> 16) & 0x000000ff);
-            DataField_r[7] = (byte)((codeCRC32 >> 24) & 0x000000ff);
+            DataField_s[0] = (byte)((tsize_a >> 0) & 0x000000ff);
+            DataField_s[1] = (byte)((tsize_a >> 8) & 0x000000ff);
+            DataField_s[2] = (byte)((tsize_a >> 16) & 0x000000ff);
+            DataField_s[3] = (byte)((tsize_a >> 24) & 0x000000ff);
+            DataField_s[4] = (byte)((codeCRC32 >> 0) & 0x000000ff);
+            DataField_s[5] = (byte)((codeCRC32 >> 8) & 0x000000ff);
+            DataField_s[6] = (byte)((codeCRC32 >> 16) & 0x000000ff);
+            DataField_s[7] = (byte)((codeCRC32 >> 24) & 0x000000ff);
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_r, DataSize_r, 0, Timeout,
-                                        ref DataField_s, 0, DataSize_s, T_O_NOACC);
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, SendSize,
+                                        ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -1436,8 +1436,8 @@ namespace SytaRex.Model
             SendRscNum = 0;
             RecvRscNum = 0;
 
-            int FileHopps = 0;
-            int FileSize = FileDataN.Length - FileHopps;
+            int FileOffset = 0;
+            int FileSize = FileDataN.Length - FileOffset;
             int PackSize = 65467;
             int CntNum = FileSize / PackSize + 1;
             byte[] wkbyteArray = new byte[PackSize + 5];
@@ -1458,8 +1458,8 @@ namespace SytaRex.Model
                 {
                     wkbyteArray[4] = 0;
                 }
-                Array.ConstrainedCopy(FileDataN, FileHopps, wkbyteArray, 5, PakgSize);
-                FileHopps += PakgSize;
+                Array.ConstrainedCopy(FileDataN, FileOffset, wkbyteArray, 5, PakgSize);
+                FileOffset += PakgSize;
                 FileSize -= PakgSize;
                 PakgSize += 5;
 
@@ -1470,8 +1470,8 @@ namespace SytaRex.Model
                     //送信
                     ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, wkbyteArray, ref DataField_r, 0, ref outSeqNum);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                     }
@@ -1570,8 +1570,8 @@ namespace SytaRex.Model
                 //RecvSeqNumから受信待ちをする
                 ret = _deviceInfo.FSProtocol.SENDandRECV(msg, mode, cmd, type, ref SendSeqNum, null, ref byteArray, T_O_NOACC, ref RecvSeqNum);
 
-                CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                if (canselFlag)
+                CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                if (cancelFlag)
                 {
                     ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 }
@@ -1601,21 +1601,21 @@ namespace SytaRex.Model
             int msgType = 38;// ＦＳへの要求種別固定値
             int cmdtype = 52;
             int cmddetail = 85;
-            int DataSize_s = 24;
-            int DataSize_r = 4;
-            byte[] DataField_s = new byte[DataSize_s];
+            int DataSize_r = 24;
+            int DataSize_s = 4;
             byte[] DataField_r = new byte[DataSize_r];
-            DataField_r.Initialize();
-            DataField_r[0] = 0;
-            DataField_r[1] = 0;
-            DataField_r[2] = 0;
-            DataField_r[3] = 0;
-            int Timeout = DataSize_r + 16;
+            byte[] DataField_s = new byte[DataSize_s];
+            DataField_s.Initialize();
+            DataField_s[0] = 0;
+            DataField_s[1] = 0;
+            DataField_s[2] = 0;
+            DataField_s[3] = 0;
+            int SendSize = DataSize_s + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_r, DataSize_r, 0, Timeout,
-                                        ref DataField_s, 0, DataSize_s, T_O_NOACC);
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, SendSize,
+                                        ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
             ////ユーザーキャンセルのメッセージ
             System.Windows.Forms.MessageBox.Show(MessageTable.GetMessage("STR_52_0043"), MessageTable.GetResString(_formUsbMain.Name, _formUsbMain.Name), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
@@ -1658,15 +1658,15 @@ namespace SytaRex.Model
             int namesize = ByteUtil.CopyStrToByteSJIS(ref filename, ref DataField_s, 8, filename.Length);
             DataSize += namesize;
             Array.Resize(ref DataField_s, DataSize);
-            int Timeout = DataSize + 16;
+            int SendSize = DataSize + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize, 0, SendSize,
                                         ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -1712,8 +1712,8 @@ namespace SytaRex.Model
             SendRscNum = 0;
             RecvRscNum = 0;
 
-            int FileHopps = 0;
-            int FileSize = FileDataN.Length - FileHopps;
+            int FileOffset = 0;
+            int FileSize = FileDataN.Length - FileOffset;
             int PackSize = 65467;
             int CntNum = FileSize / PackSize + 1;
             byte[] wkbyteArray = new byte[PackSize + 5];
@@ -1734,8 +1734,8 @@ namespace SytaRex.Model
                 {
                     wkbyteArray[4] = 0;
                 }
-                Array.ConstrainedCopy(FileDataN, FileHopps, wkbyteArray, 5, PakgSize);
-                FileHopps += PakgSize;
+                Array.ConstrainedCopy(FileDataN, FileOffset, wkbyteArray, 5, PakgSize);
+                FileOffset += PakgSize;
                 FileSize -= PakgSize;
                 PakgSize += 5;
 
@@ -1746,8 +1746,8 @@ namespace SytaRex.Model
                     //送信
                     ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, wkbyteArray, ref DataField_r, 0, ref outSeqNum);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                     }
@@ -1870,21 +1870,21 @@ namespace SytaRex.Model
             int msgType = 40;// ＦＳへの要求種別固定値
             int cmdtype = 52;
             int cmddetail = 85;
-            int DataSize_s = 24;
-            int DataSize_r = 4;
-            byte[] DataField_s = new byte[DataSize_s];
+            int DataSize_r = 24;
+            int DataSize_s = 4;
             byte[] DataField_r = new byte[DataSize_r];
-            DataField_r.Initialize();
-            DataField_r[0] = 0;
-            DataField_r[1] = 0;
-            DataField_r[2] = 0;
-            DataField_r[3] = 0;
-            int Timeout = DataSize_r + 16;
+            byte[] DataField_s = new byte[DataSize_s];
+            DataField_s.Initialize();
+            DataField_s[0] = 0;
+            DataField_s[1] = 0;
+            DataField_s[2] = 0;
+            DataField_s[3] = 0;
+            int SendSize = DataSize_s + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_r, DataSize_r, 0, Timeout,
-                                        ref DataField_s, 0, DataSize_s, T_O_NOACC);
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, SendSize,
+                                        ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
             ////ユーザーキャンセルのメッセージ
             System.Windows.Forms.MessageBox.Show(MessageTable.GetMessage("STR_52_0043"), MessageTable.GetResString(_formUsbMain.Name, _formUsbMain.Name), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
@@ -1955,14 +1955,14 @@ namespace SytaRex.Model
             int namesize = ByteUtil.CopyStrToByteSJIS(ref filename, ref DataField_s, 12, filename.Length);
             DataSize += namesize;
             Array.Resize(ref DataField_s, DataSize);
-            int Timeout = DataSize + 16;
+            int SendSize = DataSize + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize, 0, SendSize,
                                         ref DataField_r, 0, DataSize_r, T_O_NOACC);
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2013,8 +2013,8 @@ namespace SytaRex.Model
             SendRscNum = 0;
             RecvRscNum = 0;
 
-            int FileHopps = 0;
-            int FileSize = FileDataN.Length - FileHopps;
+            int FileOffset = 0;
+            int FileSize = FileDataN.Length - FileOffset;
             int PackSize = 65467;
             int CntNum = FileSize / PackSize + 1;
             byte[] wkbyteArray = new byte[PackSize + 5];
@@ -2035,8 +2035,8 @@ namespace SytaRex.Model
                 {
                     wkbyteArray[4] = 0;
                 }
-                Array.ConstrainedCopy(FileDataN, FileHopps, wkbyteArray, 5, PakgSize);
-                FileHopps += PakgSize;
+                Array.ConstrainedCopy(FileDataN, FileOffset, wkbyteArray, 5, PakgSize);
+                FileOffset += PakgSize;
                 FileSize -= PakgSize;
                 PakgSize += 5;
 
@@ -2047,8 +2047,8 @@ namespace SytaRex.Model
                     //送信
                     ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, wkbyteArray, ref DataField_r, 0, ref outSeqNum);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                     }
@@ -2171,21 +2171,21 @@ namespace SytaRex.Model
             int msgType = 42;// ＦＳへの要求種別固定値
             int cmdtype = 52;
             int cmddetail = 85;
-            int DataSize_s = 24;
-            int DataSize_r = 4;
-            byte[] DataField_s = new byte[DataSize_s];
+            int DataSize_r = 24;
+            int DataSize_s = 4;
             byte[] DataField_r = new byte[DataSize_r];
-            DataField_r.Initialize();
-            DataField_r[0] = 0;
-            DataField_r[1] = 0;
-            DataField_r[2] = 0;
-            DataField_r[3] = 0;
-            int Timeout = DataSize_r + 16;
+            byte[] DataField_s = new byte[DataSize_s];
+            DataField_s.Initialize();
+            DataField_s[0] = 0;
+            DataField_s[1] = 0;
+            DataField_s[2] = 0;
+            DataField_s[3] = 0;
+            int SendSize = DataSize_s + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
             //送信
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_r, DataSize_r, 0, Timeout,
-                                        ref DataField_s, 0, DataSize_s, T_O_NOACC);
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, DataField_s, DataSize_s, 0, SendSize,
+                                        ref DataField_r, 0, DataSize_r, T_O_NOACC);
 
             ////ユーザーキャンセルのメッセージ
             System.Windows.Forms.MessageBox.Show(MessageTable.GetMessage("STR_52_0043"), MessageTable.GetResString(_formUsbMain.Name, _formUsbMain.Name), System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Asterisk);
@@ -2204,18 +2204,18 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             // 処理中のステータスを更新
             _deviceInfo.DlStatus = UsbDownloadInfo.DownloadStatus.Erase;
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 EraseAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
@@ -2234,16 +2234,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
             
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2287,10 +2287,10 @@ namespace SytaRex.Model
                 {
                     AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                     //受信
-                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref canselFlag);
+                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref cancelFlag);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         pErrCode = CommUtil.ErrorCode.ERR_5;
                     }
@@ -2386,11 +2386,11 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
             ////ユーザーキャンセルのメッセージ
@@ -2410,15 +2410,15 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2450,17 +2450,17 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
             // 処理中のステータスを更新
             _deviceInfo.DlStatus = UsbDownloadInfo.DownloadStatus.EndComposite;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 WriteAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
@@ -2479,16 +2479,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2532,10 +2532,10 @@ namespace SytaRex.Model
                 {
                     AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                     //受信
-                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref canselFlag);
+                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref cancelFlag);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         pErrCode = CommUtil.ErrorCode.ERR_5;
                     }
@@ -2582,7 +2582,7 @@ namespace SytaRex.Model
                                 wcount = 0;
                             }
 
-                            float rez = (float)datarez / (float)pResult * (float)(PROGRESS_WRITE - PROGRESS_TRANSFER_BACKUP);
+                            float rez = (float)datarez / pResult * (PROGRESS_WRITE - PROGRESS_TRANSFER_BACKUP);
                             if (rez > PROGRESS_WRITE)
                             {
                                 rez = PROGRESS_WRITE;
@@ -2643,11 +2643,11 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
             SendSeqNum = 1;
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_INACC_W);
 
             ////ユーザーキャンセルのメッセージ
@@ -2666,16 +2666,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2707,16 +2707,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, 40000);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 WriteRuntimeAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
@@ -2735,16 +2735,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2789,10 +2789,10 @@ namespace SytaRex.Model
                 {
                     AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                     //受信
-                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref canselFlag);
+                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref cancelFlag);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         pErrCode = CommUtil.ErrorCode.ERR_5;
                     }
@@ -2892,12 +2892,12 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             SendSeqNum = 1;
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_INACC_W);
 
             ////ユーザーキャンセルのメッセージ
@@ -2916,16 +2916,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -2957,16 +2957,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, 40000);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag && ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag && ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 WriteIscpiAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
@@ -2985,16 +2985,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -3039,10 +3039,10 @@ namespace SytaRex.Model
                 {
                     AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                     //受信
-                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref canselFlag);
+                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref cancelFlag);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-                    if (canselFlag)
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+                    if (cancelFlag)
                     {
                         pErrCode = CommUtil.ErrorCode.ERR_5;
                     }
@@ -3142,12 +3142,12 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             SendSeqNum = 1;
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_INACC_W);
 
             ////ユーザーキャンセルのメッセージ
@@ -3166,8 +3166,8 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
             uint wait_timeout = T_O_NOACC;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
@@ -3175,11 +3175,11 @@ namespace SytaRex.Model
             {
                 wait_timeout = T_O_INACC_W;
             }
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, wait_timeout);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -3211,16 +3211,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, 40000);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                 WriteBackupAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
@@ -3239,16 +3239,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_NOACC);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -3293,11 +3293,11 @@ namespace SytaRex.Model
                 {
                     AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                     //受信
-                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref canselFlag);
+                    pErrCode = _deviceInfo.FSProtocol.RecvData(ref DataField, 0, T_O_INACC_W, ref cancelFlag);
 
-                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
+                    CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
 
-                    if (canselFlag)
+                    if (cancelFlag)
                     {
                         ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                     }
@@ -3397,12 +3397,12 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             SendSeqNum = 1;
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_INACC_W);
 
             ////ユーザーキャンセルのメッセージ
@@ -3421,16 +3421,16 @@ namespace SytaRex.Model
             int cmddetail = 80;
             int DataSize = 20;
             byte[] DataField = new byte[DataSize];
-            int Offset = 0;
-            int Timeout = Offset + 16;
+            int DataLen = 0;
+            int SendSize = DataLen + 16;
 
             AnimateWaitIndicator(_formUsbMain, _deviceInfo);
 
-            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, Offset, 0, Timeout,
+            ret = _deviceInfo.FSProtocol.SENDandRECV(command_div, msgType, cmdtype, cmddetail, ref SendSeqNum, null, DataLen, 0, SendSize,
                                         ref DataField, 0, DataSize, T_O_INACC_W);
 
-            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref canselFlag);
-            if (canselFlag)
+            CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
+            if (cancelFlag)
             {
                 ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
             }
@@ -3537,28 +3537,26 @@ namespace SytaRex.Model
                 }
                 if (ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
                 {
-                    int ret_dth = 0;
+                    int transCount = 0;
 
                     sendcount = 1;
-                    for (int i = 0; i < frCunt; i++)
+                    for (int i = 0; i < frCount; i++)
                     {
                         AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                         if (frInfo[i].tMode == 0 || frInfo[i].tMode == 1)
                         {
-                            ret_dth++;
+                            transCount++;
                         }
                     }
 
-                    int ret_deth = ret_dth;
-
                     float timecount = 1;
-                    for (int i = 0; i < frCunt; i++)
+                    for (int i = 0; i < frCount; i++)
                     {
                         AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                         if (frInfo[i].tMode == 0 || frInfo[i].tMode == 1)
                         {
                             timecount++;
-                            float rez = timecount / ret_deth * (float)(PROGRESS_TRANSFER - PROGRESS_AUTH);
+                            float rez = timecount / transCount * (PROGRESS_TRANSFER - PROGRESS_AUTH);
                             if (rez > PROGRESS_TRANSFER)
                             {
                                 rez = PROGRESS_TRANSFER;
