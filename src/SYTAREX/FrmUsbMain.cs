@@ -31,9 +31,7 @@ namespace SytaRex
 
         public UsbDownloadInfo GetUsbDownloadInfo(string locationID)
         {
-            UsbDownloadInfo item = null;
-            item = m_usbDownloadDataList.Find(x => x.LocationID == locationID);
-            return item;
+            return m_usbDownloadDataList.Find(x => x.LocationID == locationID);
         }
 
         /// <summary>
@@ -586,7 +584,7 @@ namespace SytaRex
         }
 
         /// <summary>
-        /// リスト情報にデータ行を追却する
+        /// リスト情報にデータ行を追加する
         /// </summary>
         /// <param name="_usbdlItem"></param>
         /// <returns>[result]</returns>
@@ -611,7 +609,7 @@ namespace SytaRex
             ListViewItem lsvItem = new ListViewItem(data);
             LstUsbDownloadView.Items.Add(lsvItem);
 
-            // ダウンロードボタン(画面表示用)を行に追却する
+            // ダウンロードボタン(画面表示用)を行に追加する
             Button button = new Button();
             Rectangle rect = lsvItem.SubItems[4].Bounds;
             button.SetBounds(rect.X + 4, rect.Y + 2, rect.Width - 8, rect.Height - 4);
@@ -622,7 +620,7 @@ namespace SytaRex
             button.Click += new EventHandler(ListViewOnButtonClick);
             LstUsbDownloadView.AddEmbeddedControl(button, 4, LstUsbDownloadView.Items.Count - 1);
 
-            // プログレスバー(画面表示用)を行に追却する
+            // プログレスバー(画面表示用)を行に追加する
             ProgressBarEx pBar = new ProgressBarEx();
 
             rect = lsvItem.SubItems[5].Bounds;
@@ -677,8 +675,6 @@ namespace SytaRex
             //保存してある情報をListViewに反映させる
             try
             {
-                ListViewItem[] lsvItem = LstUsbDownloadView.Items.Find(_usbdlItem.SerialNo, false);
-
                 int rowIndex = 0;
                 foreach (ListViewItem listViewField in LstUsbDownloadView.Items)
                 {
@@ -789,7 +785,7 @@ namespace SytaRex
 
             private IRunningObjectTable rot = null;
 
-            private IMoniker monkey = null;
+            private IMoniker moniker = null;
 
             private int cookie;
 
@@ -823,7 +819,7 @@ namespace SytaRex
                     throw new COMException("Could not retreive running object table!", hr);
                 }
                 Guid clsid = obj.GetType().GUID;
-                hr = CreateClassMoniker(ref clsid, out monkey);
+                hr = CreateClassMoniker(ref clsid, out moniker);
                 if (hr != 0)
                 {
                     Marshal.ReleaseComObject(rot);
@@ -832,12 +828,12 @@ namespace SytaRex
                 cookie = rot.Register(
                                  ROTFLAGS_REGISTRATIONKEEPSALIVE,
                                  obj,
-                                 monkey);
+                                 moniker);
             }
 
             public void Dispose()
             {
-                Marshal.ReleaseComObject(monkey);
+                Marshal.ReleaseComObject(moniker);
                 rot.Revoke(cookie);
                 Marshal.ReleaseComObject(rot);
             }

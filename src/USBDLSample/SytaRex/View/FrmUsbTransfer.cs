@@ -140,7 +140,7 @@ namespace SytaRex.View
             }
 
             m_currUsbDevInfo.ProjBackup = CbxProjBackup.Checked;
-            InfoManager.Instance.IsProjBackup = CbxProjBackup.Checked; ;
+            InfoManager.Instance.IsProjBackup = CbxProjBackup.Checked;
 
             if (CbxProjBackup.Checked)              // バックアップする場合
             {
@@ -243,7 +243,7 @@ namespace SytaRex.View
                 TxtSourcePath.Text = projPath;
             }
 
-            CbxRetainBackup.Checked = InfoManager.Instance.IsRetainBackup; ;
+            CbxRetainBackup.Checked = InfoManager.Instance.IsRetainBackup;
             CbxProjBackup.Checked = InfoManager.Instance.IsProjBackup;
         }
 
