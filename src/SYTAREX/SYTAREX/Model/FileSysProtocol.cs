@@ -846,7 +846,6 @@ namespace SytaRex.Model
 
                 uint nStart = this.GetNowTime();
                 uint nRet = 0;
-                int recv_len = 0;
 
                 eRet = CommUtil.ErrorCode.ErrorUndefined;
 

@@ -35,8 +35,6 @@ namespace SytaRex.Model
         // for download
         public bool GenerateProjInfo(string _FullPath, ref string _ProjPath, ref string _ProjName, ref string _ProjCompile)
         {
-            bool ret = false;
-
             InfoSOSA_CompiledProjectInfo projInfo = InfoSOSA_CompiledProjectInfo.LoadCompileDataFromFile(_FullPath);
             if (projInfo != null)
             {
@@ -51,8 +49,7 @@ namespace SytaRex.Model
 
             _ProjCompile = System.IO.Path.GetFileNameWithoutExtension(_FullPath);
             _ProjPath = System.IO.Path.GetDirectoryName(_FullPath);
-            ret = true;
-            return ret;
+            return true;
         }
     }
 }
