@@ -20,9 +20,9 @@ namespace InfoSOSA_Platform
         {
             ERR_NONE = 0,
             NoError = ERR_NONE,
-            ERR_2 = 2,                  // 受信タイムアウト
-            ErrorUndefined = ERR_2,
-            ERR_5 = 5,                  // キャンセル
+            ERR_TIMEOUT = 2,            // 受信タイムアウト
+            ErrorUndefined = ERR_TIMEOUT,
+            ERR_CANCEL = 5,             // キャンセル
             ErrorBufferOver = 6,
             ErrorSocketFail = 7
         }

@@ -2292,17 +2292,17 @@ namespace SytaRex.Model
                     CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
                     if (cancelFlag)
                     {
-                        pErrCode = CommUtil.ErrorCode.ERR_5;
+                        pErrCode = CommUtil.ErrorCode.ERR_CANCEL;
                     }
 
                     if (pErrCode != CommUtil.ErrorCode.ERR_NONE)
                     {
-                        if (pErrCode == CommUtil.ErrorCode.ERR_2)
+                        if (pErrCode == CommUtil.ErrorCode.ERR_TIMEOUT)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_TIMEOUT;
                             break;
                         }
-                        else if (pErrCode == CommUtil.ErrorCode.ERR_5)
+                        else if (pErrCode == CommUtil.ErrorCode.ERR_CANCEL)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                             break;
@@ -2537,17 +2537,17 @@ namespace SytaRex.Model
                     CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
                     if (cancelFlag)
                     {
-                        pErrCode = CommUtil.ErrorCode.ERR_5;
+                        pErrCode = CommUtil.ErrorCode.ERR_CANCEL;
                     }
 
                     if (pErrCode != CommUtil.ErrorCode.ERR_NONE)
                     {
-                        if (pErrCode == CommUtil.ErrorCode.ERR_2)
+                        if (pErrCode == CommUtil.ErrorCode.ERR_TIMEOUT)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_TIMEOUT;
                             break;
                         }
-                        else if (pErrCode == CommUtil.ErrorCode.ERR_5)
+                        else if (pErrCode == CommUtil.ErrorCode.ERR_CANCEL)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                             break;
@@ -2794,17 +2794,17 @@ namespace SytaRex.Model
                     CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
                     if (cancelFlag)
                     {
-                        pErrCode = CommUtil.ErrorCode.ERR_5;
+                        pErrCode = CommUtil.ErrorCode.ERR_CANCEL;
                     }
 
                     if (pErrCode != CommUtil.ErrorCode.ERR_NONE)
                     {
-                        if (pErrCode == CommUtil.ErrorCode.ERR_2)
+                        if (pErrCode == CommUtil.ErrorCode.ERR_TIMEOUT)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_TIMEOUT;
                             break;
                         }
-                        else if (pErrCode == CommUtil.ErrorCode.ERR_5)
+                        else if (pErrCode == CommUtil.ErrorCode.ERR_CANCEL)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                             break;
@@ -3044,17 +3044,17 @@ namespace SytaRex.Model
                     CheckPressedCancel(_deviceLocationId, _formUsbMain, ref cancelFlag);
                     if (cancelFlag)
                     {
-                        pErrCode = CommUtil.ErrorCode.ERR_5;
+                        pErrCode = CommUtil.ErrorCode.ERR_CANCEL;
                     }
 
                     if (pErrCode != CommUtil.ErrorCode.ERR_NONE)
                     {
-                        if (pErrCode == CommUtil.ErrorCode.ERR_2)
+                        if (pErrCode == CommUtil.ErrorCode.ERR_TIMEOUT)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_TIMEOUT;
                             break;
                         }
-                        else if (pErrCode == CommUtil.ErrorCode.ERR_5)
+                        else if (pErrCode == CommUtil.ErrorCode.ERR_CANCEL)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                             break;
@@ -3304,12 +3304,12 @@ namespace SytaRex.Model
 
                     if (pErrCode != CommUtil.ErrorCode.ERR_NONE)
                     {
-                        if (pErrCode == CommUtil.ErrorCode.ERR_2)
+                        if (pErrCode == CommUtil.ErrorCode.ERR_TIMEOUT)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_TIMEOUT;
                             break;
                         }
-                        else if (pErrCode == CommUtil.ErrorCode.ERR_5)
+                        else if (pErrCode == CommUtil.ErrorCode.ERR_CANCEL)
                         {
                             ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_CANCEL;
                             break;
