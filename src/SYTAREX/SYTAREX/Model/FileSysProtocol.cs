@@ -166,7 +166,7 @@ namespace SytaRex.Model
                 portParam.opend = true;
                 return ok;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return false;
             }
@@ -273,7 +273,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -296,7 +296,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -316,7 +316,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -335,7 +335,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -354,7 +354,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -373,7 +373,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -392,7 +392,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -411,7 +411,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -430,7 +430,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -450,7 +450,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -473,7 +473,7 @@ namespace SytaRex.Model
 
                 return sendres;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // error (timedout)
                 return false;
@@ -490,7 +490,7 @@ namespace SytaRex.Model
                 ret = RecvData();
                 return ret;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return 0;
             }
@@ -504,7 +504,7 @@ namespace SytaRex.Model
                 answer = Select();
                 return answer;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return false;
             }
@@ -739,7 +739,7 @@ namespace SytaRex.Model
 
                 return res;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return 102;
             }
@@ -1284,7 +1284,7 @@ namespace SytaRex.Model
                     res = SENDandRECV_RES_ABORT;                // port not open
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
             }
             return res;
@@ -1309,7 +1309,7 @@ namespace SytaRex.Model
                 _osdVersion = msgs[4]; // OSD version   
                 ret = true;
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -1330,7 +1330,7 @@ namespace SytaRex.Model
                 string[] _lastMsgs = msgs[lastIdx].Split('\r');
                 msgs[lastIdx] = _lastMsgs[0];
                 int _code = 0;
-                if(Int32.TryParse(msgs[1].ToString(), out _code))
+                if(Int32.TryParse(msgs[1], out _code))
                 {
                     ret = true;
                     _respCode = _code;
@@ -1341,7 +1341,7 @@ namespace SytaRex.Model
                 }
                 _runtimeVersion = msgs[2]; // runtime version
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
@@ -1362,7 +1362,7 @@ namespace SytaRex.Model
                 string[] _lastMsgs = msgs[lastIdx].Split('\r');
                 msgs[lastIdx] = _lastMsgs[0];
                 int _code = 0;
-                if (Int32.TryParse(msgs[lastIdx].ToString(), out _code))
+                if (Int32.TryParse(msgs[lastIdx], out _code))
                 {
                     ret = true;
                     _respCode = _code;
@@ -1373,7 +1373,7 @@ namespace SytaRex.Model
                 }
 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
