@@ -62,8 +62,7 @@ namespace SytaRex
 
         public static UsbDownloadInfo FromUsbDeviceInfo(UsbDeviceInfo _obj)
         {
-            var usbDownloadInfo = new UsbDownloadInfo(_obj);
-            return usbDownloadInfo;
+            return new UsbDownloadInfo(_obj);
         }
         
         /// <summary>

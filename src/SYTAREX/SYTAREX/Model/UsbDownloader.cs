@@ -2620,11 +2620,10 @@ namespace SytaRex.Model
                     WriteAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
                     break;
                 case (int)FileSysProtocol.ErrorCode.ERR_CODE_NACK:
-                    int temp_pResult = DataField[15] << 24
+                    DownloadProcFlag = DataField[15] << 24
                                                 | DataField[14] << 16
                                                 | DataField[13] << 8
                                                 | DataField[12];
-                    DownloadProcFlag = temp_pResult;
                     break;
                 default:
                     break;
@@ -2869,11 +2868,10 @@ namespace SytaRex.Model
                     WriteRuntimeAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
                     break;
                 case (int)FileSysProtocol.ErrorCode.ERR_CODE_NACK:
-                    int temp_pResult = DataField[15] << 24
+                    DownloadProcFlag = DataField[15] << 24
                                                 | DataField[14] << 16
                                                 | DataField[13] << 8
                                                 | DataField[12];
-                    DownloadProcFlag = temp_pResult;
                     break;
                 default:
                     break;
@@ -3119,11 +3117,10 @@ namespace SytaRex.Model
                     WriteIscpiAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
                     break;
                 case (int)FileSysProtocol.ErrorCode.ERR_CODE_NACK:
-                    int temp_pResult = DataField[15] << 24
+                    DownloadProcFlag = DataField[15] << 24
                                                 | DataField[14] << 16
                                                 | DataField[13] << 8
                                                 | DataField[12];
-                    DownloadProcFlag = temp_pResult;
                     break;
                 default:
                     break;
@@ -3374,11 +3371,10 @@ namespace SytaRex.Model
                     WriteBackupAbortProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
                     break;
                 case (int)FileSysProtocol.ErrorCode.ERR_CODE_NACK:
-                    int temp_pResult = DataField[15] << 24
+                    DownloadProcFlag = DataField[15] << 24
                                                 | DataField[14] << 16
                                                 | DataField[13] << 8
                                                 | DataField[12];
-                    DownloadProcFlag = temp_pResult;
                     break;
                 default:
                     break;
