@@ -30,10 +30,10 @@ namespace SytaRex.View
         /// <summary>
         /// 参照、プロジェクト混同可能
         /// </summary>
-        /// <param name="m_bIsCurrentProject">編集中プロジェクトの場合はtrue</param>
-        private void SetProjectPathMode(bool m_bIsCurrentProject)
+        /// <param name="bIsCurrentProject">編集中プロジェクトの場合はtrue</param>
+        private void SetProjectPathMode(bool bIsCurrentProject)
         {
-            if (m_bIsCurrentProject)
+            if (bIsCurrentProject)
             {
                 BtnBrowse.Enabled = false;
                 TxtSourcePath.Enabled = false;
@@ -174,7 +174,7 @@ namespace SytaRex.View
             }
             openFileDialog.DefaultExt = ".IScpi";
             openFileDialog.Filter = MessageTable.GetMessage("FILTER_52_0000");
-            DialogResult dResult = openFileDialog.ShowDialog(this);
+            openFileDialog.ShowDialog(this);
 
             if (!String.IsNullOrEmpty(openFileDialog.FileName))
             {
@@ -300,7 +300,6 @@ namespace SytaRex.View
             {
                 m_fileProtocol.PortOpen();
 
-                byte[] readData = new byte[1024];
                 int err = 0;
 
                 m_fileProtocol.SendStartAuthentication(true);
@@ -325,7 +324,6 @@ namespace SytaRex.View
             {
                 m_fileProtocol.PortOpen();
 
-                byte[] readData = new byte[1024];
                 int err = 0;
 
                 m_fileProtocol.SendEndAuthentication(true);
