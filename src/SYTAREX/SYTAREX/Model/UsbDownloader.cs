@@ -1368,17 +1368,17 @@ namespace SytaRex.Model
 
             //ランタイムファイル内容を一次配列に格納
             FileStream fs = new FileStream(runtimeFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            long tsize_a = fs.Length;
-            byte[] FileDataN = new byte[tsize_a];
+            long runtimeSize = fs.Length;
+            byte[] FileDataN = new byte[runtimeSize];
             fs.Read(FileDataN, 0, FileDataN.Length);
             fs.Close();
 
             //ランタイムCRC32をコードにして格納
-            int codeCRC32 = (int)CommonUtilBase.GetCalcCRC32(FileDataN, (uint)tsize_a);
-            DataField_s[0] = (byte)((tsize_a >> 0) & 0x000000ff);
-            DataField_s[1] = (byte)((tsize_a >> 8) & 0x000000ff);
-            DataField_s[2] = (byte)((tsize_a >> 16) & 0x000000ff);
-            DataField_s[3] = (byte)((tsize_a >> 24) & 0x000000ff);
+            int codeCRC32 = (int)CommonUtilBase.GetCalcCRC32(FileDataN, (uint)runtimeSize);
+            DataField_s[0] = (byte)((runtimeSize >> 0) & 0x000000ff);
+            DataField_s[1] = (byte)((runtimeSize >> 8) & 0x000000ff);
+            DataField_s[2] = (byte)((runtimeSize >> 16) & 0x000000ff);
+            DataField_s[3] = (byte)((runtimeSize >> 24) & 0x000000ff);
             DataField_s[4] = (byte)((codeCRC32 >> 0) & 0x000000ff);
             DataField_s[5] = (byte)((codeCRC32 >> 8) & 0x000000ff);
             DataField_s[6] = (byte)((codeCRC32 >> 16) & 0x000000ff);
@@ -1639,17 +1639,17 @@ namespace SytaRex.Model
 
             //プロジェクトファイル内容を一次配列に格納
             FileStream fs = new FileStream(projectFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            long tsize_b = fs.Length;
-            byte[] FileDataN = new byte[tsize_b];
+            long projectSize = fs.Length;
+            byte[] FileDataN = new byte[projectSize];
             fs.Read(FileDataN, 0, FileDataN.Length);
             fs.Close();
 
             //プロジェクトCRC32をコードにして格納
-            int codeCRC32 = (int)CommonUtilBase.GetCalcCRC32(FileDataN, (uint)tsize_b);
-            DataField_s[0] = (byte)((tsize_b >> 0) & 0x000000ff);
-            DataField_s[1] = (byte)((tsize_b >> 8) & 0x000000ff);
-            DataField_s[2] = (byte)((tsize_b >> 16) & 0x000000ff);
-            DataField_s[3] = (byte)((tsize_b >> 24) & 0x000000ff);
+            int codeCRC32 = (int)CommonUtilBase.GetCalcCRC32(FileDataN, (uint)projectSize);
+            DataField_s[0] = (byte)((projectSize >> 0) & 0x000000ff);
+            DataField_s[1] = (byte)((projectSize >> 8) & 0x000000ff);
+            DataField_s[2] = (byte)((projectSize >> 16) & 0x000000ff);
+            DataField_s[3] = (byte)((projectSize >> 24) & 0x000000ff);
             DataField_s[4] = (byte)((codeCRC32 >> 0) & 0x000000ff);
             DataField_s[5] = (byte)((codeCRC32 >> 8) & 0x000000ff);
             DataField_s[6] = (byte)((codeCRC32 >> 16) & 0x000000ff);
