@@ -237,8 +237,7 @@ namespace SytaRex
                     currentDevList.Add(UsbDownloadInfo.FromUsbDeviceInfo(item));
                 }
 
-                bool bScrambledEquals = ScrambledEquals(m_usbDownloadDataList, currentDevList, comparer);
-                if (bScrambledEquals)
+                if (ScrambledEquals(m_usbDownloadDataList, currentDevList, comparer))
                 {
                     //no change
                     Console.WriteLine("---======== N O  C H A N G E ========---");
@@ -590,8 +589,6 @@ namespace SytaRex
         /// <returns>[result]</returns>
         private bool AddListViewItems(UsbDownloadInfo _usbdlItem)
         {
-            bool result = true;
-
             string dlString = MessageTable.GetResString(this.Name, "DlStatus", (int)_usbdlItem.DlStatus);
             if (!string.IsNullOrEmpty(_usbdlItem.DriveLetter))
             {
@@ -631,7 +628,7 @@ namespace SytaRex
             pBar.ForeColor = System.Drawing.Color.Green;
             LstUsbDownloadView.AddEmbeddedControl(pBar, 5, LstUsbDownloadView.Items.Count - 1);
 
-            return result;
+            return true;
         }
 
         public void enableListviewRow(UsbDownloadInfo rowModel)
@@ -670,8 +667,6 @@ namespace SytaRex
 
         public bool UpdateListViewItems(UsbDownloadInfo _usbdlItem)
         {
-            bool result = true;
-
             //保存してある情報をListViewに反映させる
             try
             {
@@ -743,7 +738,7 @@ namespace SytaRex
             {
                 System.Console.WriteLine(ex.Message);
             }
-            return result;
+            return true;
         }
 
         /// <summary>
@@ -753,7 +748,6 @@ namespace SytaRex
         /// <returns>[result]</returns>
         private bool RemoveListViewItems(UsbDownloadInfo _usbdlItem)
         {
-            bool result = true;
             try
             {
                 int rowIndex = 0;
@@ -775,7 +769,7 @@ namespace SytaRex
             {
                 System.Console.WriteLine(ex.Message);
             }
-            return result;
+            return true;
         }
 
         // This Class implements a ROT entry.

@@ -214,8 +214,7 @@ namespace SytaRex
 
         private static List<UsbDownloadInfo> InitializeUsbDownloadInfos()
         {
-            List<UsbDownloadInfo> tempUsbDownloadInfos = new List<UsbDownloadInfo>();
-            return tempUsbDownloadInfos;
+            return new List<UsbDownloadInfo>();
         }
 
         private static List<UsbDownloadInfo> AllUsbDownloadInfos = new List<UsbDownloadInfo>();

@@ -498,11 +498,9 @@ namespace SytaRex.Model
 
         public bool HasData()
         {
-            bool answer = false;
             try
             {
-                answer = Select();
-                return answer;
+                return Select();
             }
             catch (Exception)
             {
@@ -907,7 +905,7 @@ namespace SytaRex.Model
                                     if (SendDataLength < 0)
                                     {
                                         if (recv_count > 5)
-                                            SendDataLength = (int)byteArray[2] + ((int)byteArray[3] << 8);  // size of Recvdata (little endian) 
+                                            SendDataLength = byteArray[2] + (byteArray[3] << 8);  // size of Recvdata (little endian) 
                                     }
                                     else
                                     {
