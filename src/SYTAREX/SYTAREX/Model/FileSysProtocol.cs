@@ -634,8 +634,8 @@ namespace SytaRex.Model
 
                 // check CRC assurance size( pType + Dat + CRC)
                 ushort Lenx = (ushort)GetIntFromBuff(readData, 2, 2);
-                ushort LenX1 = (ushort)GetIntFromBuff(readData, 4, 2);
-                if ((UInt16.MaxValue - Lenx) != LenX1)
+                ushort LenxComplement = (ushort)GetIntFromBuff(readData, 4, 2);
+                if ((UInt16.MaxValue - Lenx) != LenxComplement)
                 {
                     res = 102;
                 }
@@ -653,13 +653,13 @@ namespace SytaRex.Model
                 int CRaddr = Lenx + 6;
                 uint dataChkSum = (uint)GetIntFromBuff(readData, CRaddr, 4);
 
-                byte[] temp1 = new byte[(CRaddr)];
+                byte[] crcTarget = new byte[(CRaddr)];
                 for (int i = 0; i < CRaddr; i++)
                 {
-                    temp1[i] = readData[i];
+                    crcTarget[i] = readData[i];
                 }
 
-                uint calcChkSum = CommonUtilBase.GetCalcCRC32(temp1, (uint)CRaddr);
+                uint calcChkSum = CommonUtilBase.GetCalcCRC32(crcTarget, (uint)CRaddr);
 
                 if (dataChkSum != calcChkSum)
                 {

@@ -741,7 +741,7 @@ namespace SytaRex.Model
             if (ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
             {
                 ////調停結果の取得
-                String result_port = Encoding.GetEncoding(932).GetString(DataField, 12, 4);
+                String protocolVersion = Encoding.GetEncoding(932).GetString(DataField, 12, 4);
 
                 ////デバイス機体モデルコードデータを格納
                 UInt64 SelModelCode = (UInt64)DataField[23] << 56
@@ -776,9 +776,9 @@ namespace SytaRex.Model
                                             | DataField[72];
 
                 long TotalSizeOnDisk = 0;
-                if (result_port.Trim().Substring(0, 4).Equals(PROTOCOL_VER) == false)
+                if (protocolVersion.Trim().Substring(0, 4).Equals(PROTOCOL_VER) == false)
                 {
-                    ErrMessage = MessageTable.GetMessage("ERR_52_0005") + "[" + result_port + "][0100]";
+                    ErrMessage = MessageTable.GetMessage("ERR_52_0005") + "[" + protocolVersion + "][0100]";
                     ret = (int)FileSysProtocol.ErrorCode.ERR_CODE_REVERSAL;
                 }
                 if (McodeUtil.IsDlAvailable(UInt64.Parse(_deviceInfo.FSProtocol.ModelCode.Trim(), System.Globalization.NumberStyles.HexNumber)
