@@ -29,7 +29,7 @@ namespace InfoSOSA_Platform
 
         public class PortParam
         {
-            public bool opend;
+            public bool opened;
             public PortType portType;
             public SerialParam serialParam = new SerialParam();
             public LanParam lanParam = new LanParam();

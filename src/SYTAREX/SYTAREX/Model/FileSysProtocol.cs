@@ -131,7 +131,7 @@ namespace SytaRex.Model
             usbComPort = new UsbSerialPort();
             dlSock = null;
 
-            portParam.opend = false;
+            portParam.opened = false;
             portParam.portType = CommUtil.PortType.Serial;
             portParam.serialParam.portName = "";
             portParam.serialParam.baudRate = 0;
@@ -163,7 +163,7 @@ namespace SytaRex.Model
                
                 ok = PortOpen(this.usbPortParam);
                 
-                portParam.opend = true;
+                portParam.opened = true;
                 return ok;
             }
             catch (Exception)
@@ -179,7 +179,7 @@ namespace SytaRex.Model
             {
                 PortClose();
                 portParam = port_prm;
-                portParam.opend = false;
+                portParam.opened = false;
 
                 PortInit();
 
@@ -189,7 +189,7 @@ namespace SytaRex.Model
                         usbComPort.Open();
                         usbComPort.DtrEnable = true;
                         usbComPort.RtsEnable = true;
-                        portParam.opend = true;
+                        portParam.opened = true;
                         break;
                     default:
                         return false;
@@ -235,7 +235,7 @@ namespace SytaRex.Model
         {
             try
             {
-                if (portParam.opend == true)
+                if (portParam.opened == true)
                 {
                     switch (portParam.portType)
                     {
@@ -247,7 +247,7 @@ namespace SytaRex.Model
                             usbComPort.Close();
                             if (bDispose == true)
                                 usbComPort.Dispose();
-                            portParam.opend = false;
+                            portParam.opened = false;
                             break;
                     }
                 }
