@@ -54,7 +54,7 @@ namespace SytaRex.Tests
             FileSysProtocol protocol = new FileSysProtocol();
             protocol.usbPortParam.portType = CommUtil.PortType.Serial;
             MethodInfo create = typeof(FileSysProtocol).GetMethod("CreateSendDataHost", BindingFlags.NonPublic | BindingFlags.Instance);
-            byte[] frame = (byte[])create.Invoke(protocol, new object[] { 0, 0, FileSysProtocol.COMMAND_GET_INFO });
+            byte[] frame = (byte[])create.Invoke(protocol, new object[] { FileSysProtocol.CommandType.CMD_GMI, 0, FileSysProtocol.COMMAND_GET_INFO });
 
             int sum = frame.Skip(1).Take(15).Sum(b => b);
             Assert.Equal("\u000200D0000" + "0004GMI\r" + (sum & 0xFFFF).ToString("X4") + "\u0003", Encoding.ASCII.GetString(frame));

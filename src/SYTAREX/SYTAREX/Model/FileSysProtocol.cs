@@ -267,7 +267,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_GET_INFO;
-                byte[] temp = CreateSendDataHost(0, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_GMI, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -290,7 +290,7 @@ namespace SytaRex.Model
                 {
                     sndmsg = sndmsg + ("," + this.ModelCode + "," + (Convert.ToInt32(bExecute).ToString()));
                 }
-                byte[] temp = CreateSendDataHost(1, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_SAC, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -310,7 +310,7 @@ namespace SytaRex.Model
                 bool sendres = false;
                 string sndmsg = COMMAND_END_AUTH;
                 sndmsg = sndmsg + ("," + (Convert.ToInt32(bExecute).ToString()));
-                byte[] temp = CreateSendDataHost(2, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_EAC, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -329,7 +329,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_GET_PHASE;
-                byte[] temp = CreateSendDataHost(3, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_GPH, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -348,7 +348,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_GET_HASH;
-                byte[] temp = CreateSendDataHost(4, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_GHS, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -367,7 +367,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_SET_SIO;
-                byte[] temp = CreateSendDataHost(5, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_SYS, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -386,7 +386,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_SET_BACKLIGHT;
-                byte[] temp = CreateSendDataHost(6, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_SYB, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -405,7 +405,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_SYNC_DATA;
-                byte[] temp = CreateSendDataHost(7, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_SDT, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -424,7 +424,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_REBOOT_ONCE;
-                byte[] temp = CreateSendDataHost(8, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_ROR, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -444,7 +444,7 @@ namespace SytaRex.Model
             {
                 bool sendres = false;
                 string sndmsg = COMMAND_RESET_DEVICE;
-                byte[] temp = CreateSendDataHost(9, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_RST, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -467,7 +467,7 @@ namespace SytaRex.Model
                 {
                     sndmsg = sndmsg + ("," + this.ModelCode);
                 }
-                byte[] temp = CreateSendDataHost(10, 0, sndmsg);
+                byte[] temp = CreateSendDataHost(CommandType.CMD_USD, 0, sndmsg);
 
                 sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
 
@@ -553,7 +553,7 @@ namespace SytaRex.Model
             return ret;
         }
 
-        private byte[] CreateSendDataHost(int msgType, int seq, string sendData)
+        private byte[] CreateSendDataHost(CommandType msgType, int seq, string sendData)
         {
 
             byte[] ret = null;
