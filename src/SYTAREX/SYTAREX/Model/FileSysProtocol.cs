@@ -265,13 +265,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_GET_INFO;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_GMI, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -284,7 +281,6 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_START_AUTH;
                 if (!string.IsNullOrEmpty(this.ModelCode))
                 {
@@ -292,9 +288,7 @@ namespace SytaRex.Model
                 }
                 byte[] temp = CreateSendDataHost(CommandType.CMD_SAC, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -307,14 +301,11 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_END_AUTH;
                 sndmsg = sndmsg + ("," + (Convert.ToInt32(bExecute).ToString()));
                 byte[] temp = CreateSendDataHost(CommandType.CMD_EAC, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -327,13 +318,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_GET_PHASE;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_GPH, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -346,13 +334,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_GET_HASH;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_GHS, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -365,13 +350,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_SET_SIO;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_SYS, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -384,13 +366,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_SET_BACKLIGHT;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_SYB, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -403,13 +382,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_SYNC_DATA;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_SDT, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -422,13 +398,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_REBOOT_ONCE;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_ROR, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -442,13 +415,10 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_RESET_DEVICE;
                 byte[] temp = CreateSendDataHost(CommandType.CMD_RST, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -461,7 +431,6 @@ namespace SytaRex.Model
         {
             try
             {
-                bool sendres = false;
                 string sndmsg = COMMAND_USBSERIAL_DL;
                 if (!string.IsNullOrEmpty(this.ModelCode))
                 {
@@ -469,9 +438,7 @@ namespace SytaRex.Model
                 }
                 byte[] temp = CreateSendDataHost(CommandType.CMD_USD, 0, sndmsg);
 
-                sendres = SendData(temp, 0, temp.Length, ref cancelFlag);
-
-                return sendres;
+                return SendData(temp, 0, temp.Length, ref cancelFlag);
             }
             catch (Exception)
             {
@@ -484,11 +451,9 @@ namespace SytaRex.Model
         #region  Recv
         public int RecvdBytes()
         {
-            int ret = 0;
             try
             {
-                ret = RecvData();
-                return ret;
+                return RecvData();
             }
             catch (Exception)
             {
@@ -972,8 +937,7 @@ namespace SytaRex.Model
 
             try
             {
-                byte[] sndBuff = null;
-                sndBuff = CreateSendDataComp(p_Msg, p_Mode, p_Cmd, p_Type, p_Seq, p_Data, p_dLen);
+                byte[] sndBuff = CreateSendDataComp(p_Msg, p_Mode, p_Cmd, p_Type, p_Seq, p_Data, p_dLen);
 
                 p_sOffset = 0;
                 p_sSize = sndBuff.Length;
