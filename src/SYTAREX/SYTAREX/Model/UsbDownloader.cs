@@ -193,7 +193,7 @@ namespace SytaRex.Model
 
                     String modelName = _deviceInfo.Model;
                     String serialNumber = _deviceInfo.SerialNo;
-                    bool useflag = false;
+                    bool completeFlag = false;
 
                     InfoSOSA_CompiledProjectInfo ciprInfo = InfoSOSA_CompiledProjectInfo.LoadCompileDataFromFile(Path.Combine(sourcePath, _deviceInfo.CompileProjName + ".IScpi"));
                     if (ciprInfo == null)
@@ -235,7 +235,7 @@ namespace SytaRex.Model
                                 result = TaskUSBSerialDownload(_deviceInfo, ref _errorMessage, _formUsbMain, _deviceLocationId, ciprInfo);
                                 if (result)
                                 {
-                                    useflag = true;
+                                    completeFlag = true;
                                 }
 
                                 if (cancelFlag)
@@ -271,7 +271,7 @@ namespace SytaRex.Model
                     m_ProgressWait.Stop();
                     _deviceInfo.ProgressWait = 0;
 
-                    if (useflag)
+                    if (completeFlag)
                     {
                         //DLステータスを転送待ちにする
                         _deviceInfo.DlStatus = UsbDownloadInfo.DownloadStatus.Idle;
@@ -483,8 +483,8 @@ namespace SytaRex.Model
                 //戻り値の初期化
                 bool returnValue = false;
 
-                int result_int = 0;
-                String result_string = "";
+                int respCode = 0;
+                String respRuntimeVersion = "";
 
                 //USB-DL条件判定対象データのチェック
                 if (_deviceInfo == null)
@@ -511,10 +511,10 @@ namespace SytaRex.Model
                     ErrMessage = MessageTable.GetMessage("ERR_52_0013");
                     return false;
                 }
-                returnValue = _deviceInfo.FSProtocol.ParseResponseUSD(byteArray, ref result_int, ref result_string);
+                returnValue = _deviceInfo.FSProtocol.ParseResponseUSD(byteArray, ref respCode, ref respRuntimeVersion);
                 if (returnValue)
                 {
-                    if (result_int == 1)
+                    if (respCode == 1)
                     {
                         _deviceInfo.TransRuntime = true;
                         Thread.Sleep(RESETWAITTIME);
@@ -676,9 +676,7 @@ namespace SytaRex.Model
         {
             try
             {
-                int ret = 0;
-
-                ret = HardwareProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
+                int ret = HardwareProc(_deviceInfo, _formUsbMain, ref ErrMessage, ref SendSeqNum);
                 _deviceInfo.DlStatus = UsbDownloadInfo.DownloadStatus.Erase;
 
                 if (ret == (int)FileSysProtocol.ErrorCode.ERR_CODE_NONE)
@@ -1007,9 +1005,6 @@ namespace SytaRex.Model
         {
             // 処理中のステータスを更新
             _deviceInfo.DlStatus = UsbDownloadInfo.DownloadStatus.Write;
-
-            Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
-            stopwatch.Start();
 
             int ret = 0;
 
@@ -3545,14 +3540,14 @@ namespace SytaRex.Model
                         }
                     }
 
-                    float timecount = 1;
+                    float transNum = 1;
                     for (int i = 0; i < frCount; i++)
                     {
                         AnimateWaitIndicator(_formUsbMain, _deviceInfo);
                         if (frInfo[i].tMode == 0 || frInfo[i].tMode == 1)
                         {
-                            timecount++;
-                            float rez = timecount / transCount * (PROGRESS_TRANSFER - PROGRESS_AUTH);
+                            transNum++;
+                            float rez = transNum / transCount * (PROGRESS_TRANSFER - PROGRESS_AUTH);
                             if (rez > PROGRESS_TRANSFER)
                             {
                                 rez = PROGRESS_TRANSFER;
