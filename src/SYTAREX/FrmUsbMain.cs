@@ -496,7 +496,7 @@ namespace SytaRex
                 if (clickedInfo.OsdVersion.CompareTo(productLowestVer) < 0)
                 {
                     MessageBox.Show(
-                        string.Format(MessageTable.GetMessage("ERR_52_0027"), clickedInfo.OsdVersion.ToString() ),
+                        string.Format(MessageTable.GetMessage("ERR_52_0027"), clickedInfo.OsdVersion),
                         MessageTable.GetResString(this.Name, this.Name),
                         MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     clickedInfo.DlStatus = UsbDownloadInfo.DownloadStatus.Error;
@@ -524,8 +524,7 @@ namespace SytaRex
                         FrmUsbTransfer frmU = new FrmUsbTransfer();
                         frmU.SetUsbDownloadInfo(clickedInfo);
 
-                        DialogResult result;
-                        result = frmU.ShowDialog();
+                        DialogResult result = frmU.ShowDialog();
 
                         if (result == DialogResult.OK)
                         {
@@ -549,8 +548,7 @@ namespace SytaRex
                     case UsbDownloadInfo.DownloadStatus.EndComposite:
                     case UsbDownloadInfo.DownloadStatus.WriteComplete:
                     case UsbDownloadInfo.DownloadStatus.Erase:
-                        DialogResult confirmResult;
-                        confirmResult = MessageBox.Show(MessageTable.GetMessage("CFM_52_0000"),
+                        DialogResult confirmResult = MessageBox.Show(MessageTable.GetMessage("CFM_52_0000"),
                                                         MessageTable.GetResString(this.Name, this.Name),
                                                         MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                         if (confirmResult != DialogResult.Yes)
