@@ -824,9 +824,9 @@ namespace SytaRex.Model
                                             | DataField[13] << 8
                                             | DataField[12];
                 toInfo = new ResourceInfo[toCount];
-                for (int num = 0; num < toCount; num++)
+                for (int toi = 0; toi < toCount; toi++)
                 {
-                    toInfo[num] = new ResourceInfo();
+                    toInfo[toi] = new ResourceInfo();
                 }
             }
 
@@ -899,29 +899,29 @@ namespace SytaRex.Model
             frInfo = new ResourceInfo[frCount];
 
             //送信リストの初期化
-            int num = 0;
-            for (; num < frCount; num++)
+            int fri = 0;
+            for (; fri < frCount; fri++)
             {
                 AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-                frInfo[num] = new ResourceInfo();
+                frInfo[fri] = new ResourceInfo();
             }
 
             //送信リストファイルの取得
-            num = 0;
+            fri = 0;
             foreach (string TrnsFile in TrnsFiles)
             {
                 AnimateWaitIndicator(_formUsbMain, _deviceInfo);
-                frInfo[num].fName = TrnsFile;
+                frInfo[fri].fName = TrnsFile;
                 FileStream fs = new FileStream(TrnsFile, FileMode.Open);
                 BinaryReader br = new BinaryReader(fs);
 
-                frInfo[num].rCode = br.ReadInt32();
-                frInfo[num].bCount = br.ReadInt32();
-                frInfo[num].CRC32 = br.ReadInt32();
+                frInfo[fri].rCode = br.ReadInt32();
+                frInfo[fri].bCount = br.ReadInt32();
+                frInfo[fri].CRC32 = br.ReadInt32();
 
                 br.Close();
                 fs.Close();
-                num++;
+                fri++;
             }
 
         }
