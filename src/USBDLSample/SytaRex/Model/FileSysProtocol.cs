@@ -156,12 +156,10 @@ namespace SytaRex.Model
                 usbComPort.ReadTimeout = T_O_MC_CONF;
                 usbComPort.WriteTimeout = T_O_MC_CONF;
 
-                bool ok = false;
-
                 //// USB Serial Fixer
                 SerialPortFixer.Execute(this.usbPortParam.serialParam.portName);
                
-                ok = PortOpen(this.usbPortParam);
+                bool ok = PortOpen(this.usbPortParam);
                 
                 portParam.opened = true;
                 return ok;
